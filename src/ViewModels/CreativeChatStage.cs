@@ -1,0 +1,17 @@
+namespace Calnolin.Client.ViewModels;
+
+/// <summary>简易创作对话分镜 Chat 模块的交互阶段（规格 04 §10.4.8；PRD §15.71）。</summary>
+public enum CreativeChatStage
+{
+    /// <summary>
+    /// Idle is the first member, so default(CreativeChatStage) is Idle.
+    /// </summary>
+    Idle,
+    CaseSelected,
+    PickKind,
+    PickGoal,
+    PickStyle,
+    AwaitImage,
+    Confirm,
+    Submitted,
+}
