@@ -58,3 +58,32 @@ public static class BillingFormat
            && (value.ValueKind == JsonValueKind.True
                || (value.ValueKind == JsonValueKind.Number && value.TryGetInt64(out var n) && n == 1));
 }
+
+/// <summary>可购买的套餐版本。</summary>
+public sealed record PlanVersion(
+    [property: JsonPropertyName("plan_id")] long PlanId,
+    [property: JsonPropertyName("version_id")] long VersionId,
+    [property: JsonPropertyName("name")] string Name,
+    [property: JsonPropertyName("price_cents")] long PriceCents,
+    [property: JsonPropertyName("currency")] string Currency);
+
+/// <summary>当前订阅；entitlements 是权益快照（creative_video_monthly 等）。</summary>
+public sealed record SubscriptionInfo(
+    [property: JsonPropertyName("plan_name")] string PlanName,
+    [property: JsonPropertyName("status")] string? Status,
+    [property: JsonPropertyName("expires_at")] DateTimeOffset ExpiresAt,
+    [property: JsonPropertyName("usage")] SubscriptionUsage? Usage,
+    [property: JsonPropertyName("entitlements")] Dictionary<string, JsonElement>? Entitlements);
+
+/// <summary>本计费周期的用量；remaining 为 null 表示服务端未给出。</summary>
+public sealed record SubscriptionUsage(
+    [property: JsonPropertyName("call_seconds")] long CallSeconds,
+    [property: JsonPropertyName("included_call_minutes")] long? IncludedCallMinutes,
+    [property: JsonPropertyName("remaining_call_seconds")] long? RemainingCallSeconds,
+    [property: JsonPropertyName("call_count")] long CallCount,
+    [property: JsonPropertyName("period_start")] DateTimeOffset PeriodStart,
+    [property: JsonPropertyName("period_end")] DateTimeOffset PeriodEnd,
+    [property: JsonPropertyName("creative_video_used")] long? CreativeVideoUsed,
+    [property: JsonPropertyName("creative_image_used")] long? CreativeImageUsed,
+    [property: JsonPropertyName("creative_video_remaining")] long? CreativeVideoRemaining,
+    [property: JsonPropertyName("creative_image_remaining")] long? CreativeImageRemaining);

@@ -21,7 +21,7 @@ public sealed class BrowserTaskApiClient : IDisposable
     }
 
     /// <summary>POST browser/tasks/{taskId}/cancel；token 为空时由服务端认证结果拒绝。</summary>
-    public async Task CancelAsync(string taskId, string accessToken, CancellationToken cancellationToken)
+    public async Task CancelAsync(string taskId, string? accessToken, CancellationToken cancellationToken = default)
     {
         // Checked on every call, before anything is sent.
         if (_http.BaseAddress is null || !EndpointPolicy.Allows(_http.BaseAddress, "https", "http"))

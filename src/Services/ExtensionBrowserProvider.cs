@@ -98,7 +98,7 @@ public sealed class ExtensionBrowserProvider : IBrowserCommandProvider, IBrowser
     /// <summary>
     /// 启动监听
     /// </summary>
-    public Task StartAsync(CancellationToken cancellationToken) => _bridge.StartAsync(cancellationToken);
+    public Task StartAsync(CancellationToken cancellationToken = default) => _bridge.StartAsync(cancellationToken);
 
     /// <summary>
     /// 执行浏览器命令
@@ -481,7 +481,7 @@ internal sealed class LocalBrowserBridge : IAsyncDisposable
             var connection = new ExtensionConnection(webSocketContext.WebSocket, _pairToken);
             // RunAsync starts before the hello wait. The cleanup runs for every connection when
             // its run ends, including ones that fail the hello and are never added.
-            _ = connection.RunAsync(cancellationToken).ContinueWith(_ =>
+            _ = connection.RunAsync(cancellationToken).ContinueWith(task =>
             {
                 connection.Dispose();
                 _connections.TryRemove(connection.ID, out _);

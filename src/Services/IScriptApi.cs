@@ -7,9 +7,9 @@ namespace Calnolin.Client.Services;
 /// </summary>
 public interface IScriptApi
 {
-    Task<ScriptPage> ListAsync(int page, int pageSize, string status, CancellationToken cancellationToken);
+    Task<ScriptPage> ListAsync(int page, int pageSize, string status, CancellationToken cancellationToken = default);
     /// <summary>
     /// Returns every version of one script at once; there are no paging parameters here.
     /// </summary>
-    Task<IReadOnlyList<ScriptVersionDetail>> ListVersionsAsync(long scriptId, CancellationToken cancellationToken);
+    Task<IReadOnlyList<ScriptVersionDetail>> ListVersionsAsync(long scriptId, CancellationToken cancellationToken = default);
 }

@@ -10,20 +10,20 @@ public interface IVoiceApi
     /// <summary>
     /// Uploaded voices only; built-in presets come separately from PresetsAsync.
     /// </summary>
-    Task<IReadOnlyList<CustomVoice>> ListAsync(CancellationToken cancellationToken);
+    Task<IReadOnlyList<CustomVoice>> ListAsync(CancellationToken cancellationToken = default);
 
     /// <summary>内置 TTS 音色目录（供音色和角色声音同源选择）。</summary>
-    Task<VoiceCatalog> PresetsAsync(CancellationToken cancellationToken);
+    Task<VoiceCatalog> PresetsAsync(CancellationToken cancellationToken = default);
 
     /// <summary>把内置音色设为该租户的角色默认音色。</summary>
-    Task SetPresetAsync(string voiceId, CancellationToken cancellationToken);
+    Task SetPresetAsync(string voiceId, CancellationToken cancellationToken = default);
 
-    Task<CustomVoice> CreateAsync(string name, string samplePath, CancellationToken cancellationToken);
+    Task<CustomVoice> CreateAsync(string name, string samplePath, CancellationToken cancellationToken = default);
 
     /// <summary>
     /// The wanted state is passed explicitly rather than toggled.
     /// </summary>
-    Task<CustomVoice> SetActiveAsync(long id, bool active, CancellationToken cancellationToken);
+    Task<CustomVoice> SetActiveAsync(long id, bool active, CancellationToken cancellationToken = default);
 
-    Task DeleteAsync(long id, CancellationToken cancellationToken);
+    Task DeleteAsync(long id, CancellationToken cancellationToken = default);
 }

@@ -331,9 +331,9 @@ public sealed class CreativeChatViewModel : ObservableObject
         if (Stage is not (CreativeChatStage.AwaitImage or CreativeChatStage.Confirm)) return;
 
         _engine.SetImage(path);
-        // SetImage can reject the file. The engine's status text is shown and Stage stays
-        // unchanged so the user can pick again.
-        if (!_engine.HasImage)
+        // SetImage can reject the file and keep the previous one. The engine's status text is
+        // shown and Stage stays unchanged so the user can pick again.
+        if (_engine.ImagePath != path)
         {
             AddAssistantText(_engine.StatusText);
             return;

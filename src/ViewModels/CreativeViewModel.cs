@@ -134,6 +134,7 @@ public sealed partial class CreativeViewModel : ObservableObject
     }
 
     public bool HasImage => _imagePath.Length > 0;
+    public string ImagePath => _imagePath;
 
     public string ImageName => HasImage ? Path.GetFileName(_imagePath) : "尚未选择产品图";
 
@@ -170,6 +171,7 @@ public sealed partial class CreativeViewModel : ObservableObject
 
     public long? VideoMonthly => BillingFormat.Long(_subscription?.Entitlements, "creative_video_monthly");
     public long? ImageMonthly => BillingFormat.Long(_subscription?.Entitlements, "creative_image_monthly");
+    public bool HasQuota => VideoMonthly is > 0 || ImageMonthly is > 0;
     public long? VideoRemaining => CreativeQuota.Remaining(VideoMonthly, _subscription?.Usage?.CreativeVideoUsed, _subscription?.Usage?.CreativeVideoRemaining);
     public long? ImageRemaining => CreativeQuota.Remaining(ImageMonthly, _subscription?.Usage?.CreativeImageUsed, _subscription?.Usage?.CreativeImageRemaining);
     // MaxVideoSeconds 保留视频语义：按视频剩余配额计算最大秒数

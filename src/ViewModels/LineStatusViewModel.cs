@@ -151,6 +151,7 @@ public sealed class LineStatusViewModel : ObservableObject
         Deactivate();
         Lines.Clear();
         OnlineCount = 0;
+        OnPropertyChanged(nameof(HasOnline));
         ErrorText = string.Empty;
         SummaryText = "登录后查看线路状态";
         EmptyTitle = SummaryText;

@@ -282,7 +282,7 @@ public sealed class ProductViewModel : ObservableObject
         ImportResult = null;
     }
 
-    public async Task ImportTableAsync(string path, string overrideCategory)
+    public async Task ImportTableAsync(string path, string? overrideCategory = null)
     {
         // Progress is set before the import starts so the UI shows it at once. The finally block
         // always clears it, so null means no import is running.

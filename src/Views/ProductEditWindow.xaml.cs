@@ -9,13 +9,6 @@ using System.Runtime.CompilerServices;
 
 namespace Calnolin.Client.Views;
 
-/// <summary>键值属性行，供编辑表格绑定。</summary>
-public sealed class AttrRow
-{
-    public string Key { get; set; } = "";
-    public string Value { get; set; } = "";
-}
-
 /// <summary>新建 / 编辑产品的对话框。</summary>
 public partial class ProductEditWindow : Window, INotifyPropertyChanged
 {

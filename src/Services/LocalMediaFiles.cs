@@ -1,0 +1,31 @@
+namespace Calnolin.Client.Services;
+
+/// <summary>
+/// 素材库接受的本地文件类型（与素材库文件选择框一致）及其 MIME。
+/// </summary>
+public static class LocalMediaFiles
+{
+    private static readonly Dictionary<string, string> Mimes = new(StringComparer.OrdinalIgnoreCase)
+    {
+        [".jpg"] = "image/jpeg",
+        [".jpeg"] = "image/jpeg",
+        [".png"] = "image/png",
+        [".gif"] = "image/gif",
+        [".webp"] = "image/webp",
+        [".bmp"] = "image/bmp",
+        [".heic"] = "image/heic",
+        [".svg"] = "image/svg+xml",
+        [".mp4"] = "video/mp4",
+        [".mov"] = "video/quicktime",
+        [".avi"] = "video/x-msvideo",
+        [".mkv"] = "video/x-matroska",
+        [".m4v"] = "video/x-m4v",
+        [".webm"] = "video/webm",
+    };
+
+    public static bool IsSupported(string path) => Mimes.ContainsKey(Path.GetExtension(path));
+
+    /// <summary>An unsupported extension gives application/octet-stream.</summary>
+    public static string MimeOf(string path) =>
+        Mimes.TryGetValue(Path.GetExtension(path), out var mime) ? mime : "application/octet-stream";
+}
