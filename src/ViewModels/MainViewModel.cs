@@ -347,6 +347,7 @@ public sealed class MainViewModel : ICreativeChatShell, INotifyPropertyChanged, 
             OnPropertyChanged(nameof(CallsTab));
             OnPropertyChanged(nameof(IsLinesTab));
             OnPropertyChanged(nameof(IsVoiceTab));
+            SyncVoicePolling();
         }
     }
     public bool IsLinesTab => _callsTab == "lines";
@@ -390,6 +391,7 @@ public sealed class MainViewModel : ICreativeChatShell, INotifyPropertyChanged, 
         SyncLinePolling();
         SyncCreativePolling();
         SyncOutboundPolling();
+        SyncVoicePolling();
         // The account view is activated only when it is entered. Leaving it calls nothing here.
         if (module == "account")
         {
@@ -407,6 +409,19 @@ public sealed class MainViewModel : ICreativeChatShell, INotifyPropertyChanged, 
         else
         {
             Lines.Deactivate();
+        }
+    }
+
+    private void SyncVoicePolling()
+    {
+        // Voices load and poll only while the calls page shows its voice tab.
+        if (_selectedModule == "calls" && _callsTab == "voice")
+        {
+            Voice.ActivateAsync();
+        }
+        else
+        {
+            Voice.Deactivate();
         }
     }
 
@@ -473,6 +488,7 @@ public sealed class MainViewModel : ICreativeChatShell, INotifyPropertyChanged, 
             SyncLinePolling();
             SyncCreativePolling();
             SyncOutboundPolling();
+            SyncVoicePolling();
             // The account refresh is started without being awaited. Its errors do not reach the
             // catch below.
             Account.RefreshAsync();
