@@ -10,37 +10,11 @@ namespace Calnolin.Client.Views;
 /// </summary>
 public partial class VoiceView : UserControl
 {
-    /// <summary>
-    /// The view model activated on Loaded, so Unloaded stops the same one even if the DataContext
-    /// has moved on.
-    /// </summary>
-    private VoiceViewModel? _activated;
-
     private VoiceViewModel? Vm => DataContext as VoiceViewModel;
 
     public VoiceView()
     {
         InitializeComponent();
-    }
-
-    /// <summary>
-    /// Nothing else activates the voice lists: entering the tab loads them and polls while a voice
-    /// is deploying. RefreshAsync reports its own errors in StatusText.
-    /// </summary>
-    private async void OnLoaded(object sender, RoutedEventArgs e)
-    {
-        if (Vm is not { } vm || ReferenceEquals(_activated, vm))
-        {
-            return;
-        }
-        _activated = vm;
-        await vm.ActivateAsync();
-    }
-
-    private void OnUnloaded(object sender, RoutedEventArgs e)
-    {
-        _activated?.Deactivate();
-        _activated = null;
     }
 
     /// <summary>选取本地音频作为参考录音（无麦克风时这是唯一的来源）。</summary>
