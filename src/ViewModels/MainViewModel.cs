@@ -930,7 +930,7 @@ public sealed class MainViewModel : ICreativeChatShell, INotifyPropertyChanged, 
     }
 
     /// <summary>
-    /// 请求敏感步骤人工审批；返回 confirmed / rejected / expired。
+    /// 请求敏感步骤人工审批；返回 approve / reject（超时按 reject）。
     /// 展示交本地界面。
     /// </summary>
     private Task<string> RequestBrowserApprovalAsync(BrowserApprovalRequest request, CancellationToken cancellationToken)
