@@ -12,7 +12,7 @@ public sealed class TestHttpServer : IDisposable
     public sealed record Request(string Method, string PathAndQuery, string? Authorization, string Body, string? ContentType);
     public sealed record Response(int Status, string Body, string ContentType = "application/json");
 
-    private readonly HttpListener _listener = new();
+    private readonly HttpListener _listener;
     private readonly Func<Request, Response> _handler;
     private readonly Task _loop;
 
@@ -26,7 +26,8 @@ public sealed class TestHttpServer : IDisposable
         {
             var port = Random.Shared.Next(20000, 60000);
             BaseUrl = $"http://127.0.0.1:{port}/";
-            _listener.Prefixes.Clear();
+            // A listener that fails to start is disposed, so each attempt takes a new one.
+            _listener = new HttpListener();
             _listener.Prefixes.Add(BaseUrl);
             try { _listener.Start(); break; }
             catch (HttpListenerException) when (attempt < 20) { }
