@@ -236,7 +236,7 @@ public sealed class ProductViewModel : ObservableObject
             var saved = new LocalProduct
             {
                 Id = product.Id,
-                AccountId = product.AccountId,
+                AccountId = account,
                 Sku = sku,
                 Name = product.Name.Trim(),
                 Category = product.Category.Trim(),
