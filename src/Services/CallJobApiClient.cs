@@ -70,36 +70,12 @@ public sealed partial class CallJobApiClient : ICallJobApi, IDisposable
         return phone.Any(char.IsDigit) ? phone : string.Empty;
     }
 
+    /// <summary>The flat {code, message} body, worded as VoiceApiClient words it.</summary>
     public static CallJobApiException ParseError(string body, HttpStatusCode statusCode)
     {
-        // With no JSON code, the numeric status is the code, e.g. "500".
-        var code = ((int)statusCode).ToString();
-        var message = "";
-        try
-        {
-            using var document = JsonDocument.Parse(body);
-            if (document.RootElement.ValueKind == JsonValueKind.Object)
-            {
-                if (document.RootElement.TryGetProperty("code", out var c))
-                    code = c.GetString() ?? code;
-                if (document.RootElement.TryGetProperty("message", out var m))
-                    message = m.GetString() ?? "";
-            }
-        }
-        catch (JsonException)
-        {
-        }
-
-        return new CallJobApiException(code, Describe(code, message, statusCode));
+        var error = VoiceApiClient.ParseError(body, statusCode);
+        return new CallJobApiException(error.Code, error.Message);
     }
-
-    private static string Describe(string code, string message, HttpStatusCode statusCode) => code switch
-    {
-        "INVALID_REQUEST" => string.IsNullOrEmpty(message) ? "请求参数不正确" : message,
-        _ => statusCode == HttpStatusCode.Unauthorized
-            ? "登录已过期，请重新登录"
-            : string.IsNullOrEmpty(message) ? $"请求失败（HTTP {(int)statusCode}）" : "请求失败：" + message,
-    };
 
     private async Task<HttpResponseMessage> SendAsync(HttpMethod method, string path, HttpContent? content, CancellationToken cancellationToken)
     {
