@@ -95,15 +95,7 @@ public sealed class CdpBrowserProvider : IBrowserProvider, IBrowserCommandProvid
     {
         var args = JsonSerializer.SerializeToElement(parameters);
         // 与扩展相同：DOM 导出必须带 selector，且不能是整页根节点
-        if (method == "dom.html")
-        {
-            var selector = args.TryGetProperty("selector", out var selProp) ? selProp.GetString() : null;
-            if (string.IsNullOrWhiteSpace(selector) || selector.Equals("body", StringComparison.OrdinalIgnoreCase)
-                || selector.Equals("html", StringComparison.OrdinalIgnoreCase))
-            {
-                throw new InvalidOperationException("full-page html is disabled; use a scoped selector");
-            }
-        }
+        ExtensionBrowserProvider.RequireScopedHtml(method, args);
 
         await _lock.WaitAsync(cancellationToken);
         try

@@ -105,18 +105,9 @@ public sealed class ExtensionBrowserProvider : IBrowserCommandProvider, IBrowser
     /// </summary>
     public async Task<JsonElement> ExecuteAsync(string method, object? parameters, CancellationToken cancellationToken)
     {
-        // DOM 导出必须带 selector，且不能是整页根节点
         var payload = JsonSerializer.SerializeToElement(parameters);
         // This check runs before the listener starts, so a rejected call never opens the port.
-        if (method == "dom.html")
-        {
-            var selector = payload.TryGetProperty("selector", out var selProp) ? selProp.GetString() : null;
-            if (string.IsNullOrWhiteSpace(selector) || selector.Equals("body", StringComparison.OrdinalIgnoreCase)
-                || selector.Equals("html", StringComparison.OrdinalIgnoreCase))
-            {
-                throw new InvalidOperationException("full-page html is disabled; use a scoped selector");
-            }
-        }
+        RequireScopedHtml(method, payload);
 
         // Links are registered before waiting up to 5 s for a connection, and that wait counts
         // against their 60 s lifetime.
@@ -128,6 +119,22 @@ public sealed class ExtensionBrowserProvider : IBrowserCommandProvider, IBrowser
         await _bridge.StartAsync(cancellationToken);
         var connection = await _bridge.WaitForConnectionAsync(TimeSpan.FromSeconds(5), cancellationToken);
         return await connection.SendCommandAsync(method, payload, TimeoutFor(method), cancellationToken);
+    }
+
+    /// <summary>
+    /// DOM 导出必须带 selector，且不能是整页根节点
+    /// </summary>
+    internal static void RequireScopedHtml(string method, JsonElement payload)
+    {
+        if (method == "dom.html")
+        {
+            var selector = payload.TryGetProperty("selector", out var selProp) ? selProp.GetString() : null;
+            if (string.IsNullOrWhiteSpace(selector) || selector.Equals("body", StringComparison.OrdinalIgnoreCase)
+                || selector.Equals("html", StringComparison.OrdinalIgnoreCase))
+            {
+                throw new InvalidOperationException("full-page html is disabled; use a scoped selector");
+            }
+        }
     }
 
     /// <summary>
