@@ -18,7 +18,7 @@ namespace Calnolin.Client.Services;
 /// <c>body</c>, rowid = the row's id, kept by triggers. The trigram tokenizer finds any substring of three
 /// or more characters, which suits Chinese text with no spaces; a shorter term (two-character Chinese words
 /// are common) is matched with LIKE over the same table. Calls made before <see cref="InitializeAsync"/>
-/// has finished wait for it, and one connection serves every call in turn.
+/// has finished wait for it, and one connection serves every call in turn, off the calling thread.
 /// </remarks>
 public sealed class LocalLibraryService : IAsyncDisposable
 {
@@ -117,7 +117,7 @@ public sealed class LocalLibraryService : IAsyncDisposable
         await _gate.WaitAsync();
         try
         {
-            return work(_connection ?? throw new ObjectDisposedException(nameof(LocalLibraryService)));
+            return await Task.Run(() => work(_connection ?? throw new ObjectDisposedException(nameof(LocalLibraryService))));
         }
         finally
         {

@@ -160,6 +160,24 @@ public class LocalLibraryTests : IAsyncLifetime
         await second.DisposeAsync();
     }
 
+    [Fact]
+    public async Task StoppingTheWatchStopsImportsFromThatFolder()
+    {
+        var watched = Directory.CreateDirectory(Path.Combine(_dir, "watched")).FullName;
+        File.WriteAllText(Path.Combine(watched, "a.jpg"), "x");
+        var vm = new MediaLibraryViewModel(_library);
+        var imported = new TaskCompletionSource();
+        vm.Changed += () => imported.TrySetResult();
+        await vm.SelectMonitoredFolderAsync(watched);
+        await imported.Task.WaitAsync(TimeSpan.FromSeconds(10));
+
+        await vm.ClearMonitoredFolderCommand.ExecuteAsync(null);
+        File.WriteAllText(Path.Combine(watched, "b.jpg"), "x");
+        await Task.Delay(3000); // past the monitor's two-second batch
+        Assert.Equal(1, (await _library.CountsAsync()).MediaAssets);
+        await vm.DisposeAsync();
+    }
+
     /// <summary>One dimension per keyword, so "猫" texts lie close to each other.</summary>
     private sealed class KeywordEmbeddings : IEmbeddingProvider
     {
