@@ -493,10 +493,7 @@ public sealed class CreativeChatViewModel : ObservableObject
 
     private void RequestUpload(CreativeChatMessage? msg)
     {
-        if (UploadCommand.CanExecute(msg))
-        {
-            PickImageRequested?.Invoke();
-        }
+        PickImageRequested?.Invoke();
     }
 
     /// <summary>触发本地文件选择（弹窗放在 Shell Window 内，ViewModel 不依赖 WPF 对话框）。</summary>

@@ -1,5 +1,6 @@
 using Calnolin.Client.Models;
 using Calnolin.Client.Services;
+using Calnolin.Client.ViewModels;
 using Xunit;
 
 namespace Calnolin.Client.Tests;
@@ -37,6 +38,36 @@ public class CreativeApiClientTests
         Assert.Equal("PNGDATA", File.ReadAllText(target));
         File.Delete(image);
         File.Delete(target);
+    }
+
+    [Fact]
+    public async Task ChatFreeImageUploadThenConfirmSubmitsAJob()
+    {
+        var image = Path.Combine(Path.GetTempPath(), $"calnolin-chat-{Guid.NewGuid():N}.png");
+        File.WriteAllBytes(image, [137, 80, 78, 71]);
+        using var server = new TestHttpServer(r => r.PathAndQuery switch
+        {
+            "/api/v1/creative/jobs" => new(200, """{"job":{"id":9,"kind":"image","style":"tech","status":"queued","quota_cost":1,"created_at":"2026-01-01T00:00:00Z"}}"""),
+            "/api/v1/billing/subscription" => new(200, """{"subscription":null}"""),
+            _ => new(404, "{}"),
+        });
+        using var api = new CreativeApiClient(server.ApiBase, () => Task.FromResult("t1"));
+        using var billing = new BillingApiClient(server.ApiBase, () => Task.FromResult("t1"));
+        var engine = new CreativeViewModel(api, billing, () => true);
+        var chat = engine.Chat;
+        chat.PickImageRequested += () => chat.AcceptImage(image); // as CreativeChatPanel answers it
+
+        await chat.StartFreeCommand.ExecuteAsync(null);
+        await chat.ChooseKindCommand.ExecuteAsync(chat.Messages[^1].KindChips.Single(c => c.Key == "image"));
+        await chat.SelectStyleCommand.ExecuteAsync(chat.Messages[^1].StyleChips[0]);
+        var card = chat.Messages[^1];
+        await chat.UploadCommand.ExecuteAsync(card);
+        await chat.ConfirmCommand.ExecuteAsync(card);
+
+        Assert.Equal("POST", Assert.Single(server.Requests, r => r.PathAndQuery == "/api/v1/creative/jobs").Method);
+        Assert.Equal(9, Assert.Single(engine.Jobs).Id);
+        Assert.Equal("task", chat.Messages[^1].Kind);
+        File.Delete(image);
     }
 
     [Fact]
