@@ -1,7 +1,8 @@
 // Stand-in for the browser extension that connects to the client's local bridge
 // (ExtensionBrowserProvider / ExtensionConnection): it pairs (hello, challenge, HMAC) and answers the
 // command methods BrowserTaskExecutor sends by fetching pages over HTTP. It renders nothing and runs no
-// script: clicks, fills and key presses only check that their target is in the fetched HTML.
+// script: clicks, fills and key presses only check that their target is in the fetched HTML, and asserts
+// that its text holds the value.
 //
 // Start:  dotnet run --project stubs/StandInExtension
 //         with the client's CALNOLIN_BROWSER_PORT (default 17891) and CALNOLIN_BROWSER_PAIR_TOKEN (if set).
@@ -105,8 +106,14 @@ async Task<JsonObject> ExecuteAsync(string method, JsonObject args)
             return new JsonObject { ["html"] = html, ["text"] = Html.Text(html) };
         }
         case "dom.click" or "dom.fill" or "dom.select" or "dom.press" or "dom.assert" or "dom.wait":
-            Target(args);
+        {
+            // As CdpBrowserProvider: a press without a target goes to the focused page, a wait without one only waits.
+            var element = Target(args);
+            if (element is null && method is not ("dom.press" or "dom.wait")) throw new CommandException("target_not_found", "selector or ref is required");
+            if (method == "dom.assert" && (string?)args["value"] is { } value && !Html.Text(element!).Contains(value))
+                throw new CommandException("state_changed", "the element's text does not contain " + value);
             return new JsonObject();
+        }
         case "input.setFiles":
             Target(args);
             foreach (var file in args["files"]?.AsArray() ?? [])
@@ -147,8 +154,8 @@ string? Target(JsonObject args)
     if (string.IsNullOrEmpty(reference) && string.IsNullOrEmpty(selector)) return null;
     var page = Current();
     if (!string.IsNullOrEmpty(reference))
-        return int.TryParse(reference.TrimStart('e'), out var n) && page.Interactive().ElementAtOrDefault(n - 1) is { } e
-            ? e.Outer
+        return int.TryParse(reference.TrimStart('e'), out var n) && page.Interactive().ElementAtOrDefault(n - 1).Outer is { } outer
+            ? outer
             : throw new CommandException("target_not_found", "no element " + reference);
     return page.Select(selector!) ?? throw new CommandException("target_not_found", "no element matches " + selector);
 }

@@ -112,14 +112,13 @@ api.MapDelete("voices/{id:long}", (long id) =>
     lock (s) return s.Voices.RemoveAll(v => v.Id == id) > 0 ? Results.NoContent() : Err(404, "VOICE_NOT_FOUND", "voice not found");
 });
 
-// --- devices (seeded; a line shows the call job it is dialing) ---
+// --- devices (seeded; a line rings, with no caller, while it dials a call job) ---
 api.MapGet("devices", () =>
 {
     lock (s) return Results.Ok(new
     {
-        items = Seed.Devices.Select(d => s.CallJobs.FirstOrDefault(j => j.DeviceId == d.Id && j.Status == "dialing") is { } job
-            ? new { device_id = d.Id, online = d.Online, call_state = "ringing", caller_phone = (string?)job.PhoneNumber }
-            : new { device_id = d.Id, online = d.Online, call_state = "idle", caller_phone = (string?)null }).ToList(),
+        items = Seed.Devices.Select(d => new { device_id = d.Id, online = d.Online,
+            call_state = s.CallJobs.Any(j => j.DeviceId == d.Id && j.Status == "dialing") ? "ringing" : "idle", caller_phone = (string?)null }).ToList(),
     });
 });
 
@@ -153,7 +152,6 @@ app.MapGet("/stand-in/pay/{id:long}", (long id) => Results.Content(
 api.MapPost("creative/jobs", async (HttpRequest req) =>
 {
     var key = req.Headers["Idempotency-Key"].ToString();
-    lock (s) if (key.Length > 0 && s.JobKeys.TryGetValue(key, out var known)) return Results.Ok(new { job = s.Jobs.First(j => j.Id == known) });
     var form = req.HasFormContentType ? await req.ReadFormAsync() : null;
     var file = form?.Files.GetFile("file");
     string F(string name) => form?[name].ToString() ?? "";
@@ -163,20 +161,25 @@ api.MapPost("creative/jobs", async (HttpRequest req) =>
     if (kind == "video" && F("goal") is not ("product_opening" or "creative_scene")) return Err(400, "INVALID_REQUEST", "video jobs need a goal");
     using var buffer = new MemoryStream();
     await file.CopyToAsync(buffer);
+    // What the key stands for: the form's fields and the image's bytes.
+    var request = string.Join("\n", form!.OrderBy(f => f.Key).Select(f => $"{f.Key}={f.Value}")) + "\n" + Convert.ToHexString(SHA256.HashData(buffer.ToArray()));
     lock (s)
     {
+        if (key.Length > 0 && s.JobKeys.TryGetValue(key, out var known))
+            return known.Request == request ? Results.Ok(new { job = s.Jobs.First(j => j.Id == known.Id) })
+                : Err(409, "CREATIVE_JOB_KEY_TAKEN", "idempotency key was used for another request");
         int? duration = null;
         if (F("ref_source").Length > 0)
         {
             var refId = long.TryParse(F("ref_id"), out var r) ? r : 0;
-            duration = F("ref_source") switch
+            var (refKind, refSeconds) = F("ref_source") switch
             {
-                "template" => Seed.Gallery.FirstOrDefault(g => g.Id == refId && g.CanGenerate)?.DurationSeconds,
-                "job" => s.Jobs.FirstOrDefault(j => j.Id == refId && j.Kind == "video" && j.HasResult)?.DurationSeconds,
-                _ => null,
+                "template" => Seed.Gallery.FirstOrDefault(g => g.Id == refId && g.CanGenerate) is { } g ? (g.Kind, g.DurationSeconds) : default,
+                "job" => s.Jobs.FirstOrDefault(j => j.Id == refId && j.HasResult) is { } j ? (j.Kind, j.DurationSeconds) : default,
+                _ => default((string?, int?)),
             };
-            if (duration is null || kind != "video") return Err(400, "CREATIVE_REF_NOT_AVAILABLE", "reference is not available");
-            duration += 5;
+            if (refKind != kind || kind == "video" && refSeconds is null) return Err(400, "CREATIVE_REF_NOT_AVAILABLE", "reference is not available");
+            if (kind == "video") duration = refSeconds + 5;
         }
         else if (kind == "video") duration = 5;
         var cost = kind == "video" ? (duration!.Value + 4) / 5 : 1;
@@ -190,7 +193,7 @@ api.MapPost("creative/jobs", async (HttpRequest req) =>
             RefId = long.TryParse(F("ref_id"), out var rid) ? rid : null, Title = F("product_name"),
         };
         s.Jobs.Add(job);
-        if (key.Length > 0) s.JobKeys[key] = id;
+        if (key.Length > 0) s.JobKeys[key] = (id, request);
         return Results.Ok(new { job });
     }
 });
@@ -220,7 +223,7 @@ api.MapGet("creative/gallery", (int? page, int? page_size, string? kind) =>
     lock (s)
     {
         var all = Seed.Gallery.Concat(s.Jobs.Where(j => j.Shared && j.HasResult).OrderByDescending(j => j.Id).Select(j => new GalleryItem(
-            "job", j.Id, j.Kind, j.Title.Length > 0 ? j.Title : $"{j.Kind} #{j.Id}", j.Style, j.Goal, j.DurationSeconds, j.Kind == "video", j.CreatedAt, false, j.PosterUrl)))
+            "job", j.Id, j.Kind, j.Title.Length > 0 ? j.Title : $"{j.Kind} #{j.Id}", j.Style, j.Goal, j.DurationSeconds, true, j.CreatedAt, false, j.PosterUrl)))
             .Where(g => kind is null || g.Kind == kind).ToList();
         return Results.Ok(new { items = all.Skip((p - 1) * size).Take(size), total = all.Count, page = p, page_size = size });
     }
@@ -484,7 +487,7 @@ sealed class State(string email, string password)
     public readonly List<Voice> Voices = new();
     public readonly List<Order> Orders = new();
     public readonly List<CreativeJob> Jobs = new();
-    public readonly Dictionary<string, long> JobKeys = new();
+    public readonly Dictionary<string, (long Id, string Request)> JobKeys = new();
     public readonly Dictionary<string, (byte[] Data, string Type)> Files = new();
     public readonly List<CallJob> CallJobs = new();
     public readonly Dictionary<string, string> Tasks = new();
@@ -624,7 +627,7 @@ static class Seed
     [
         new("template", 1, "video", "产品实拍开场 · 简约高级", "minimal_premium", "product_opening", 5, true, Day0, true, "files/placeholder"),
         new("template", 2, "video", "创意场景 · 温暖生活", "warm_lifestyle", "creative_scene", 10, true, Day0, false, "files/placeholder"),
-        new("template", 3, "image", "科技风主图", "tech", "", null, false, Day0, false, "files/placeholder"),
+        new("template", 3, "image", "科技风主图", "tech", "", null, true, Day0, false, "files/placeholder"),
     ];
 
     public static readonly Contact[] Contacts =
