@@ -25,7 +25,13 @@ public sealed class LocalLibraryService : IAsyncDisposable
     private const int ChunkLength = 500;
     private const int ChunkOverlap = 50;
 
-    private const string Schema = """
+    /// <summary>What a row's <c>*_fts</c> body holds, written by its insert and update triggers.</summary>
+    private const string ProductFtsBody = "new.name || ' ' || new.sku || ' ' || new.category || ' ' || " +
+        "(SELECT coalesce(group_concat(key || ' ' || value, ' '), '') FROM json_each(new.attributes_json))";
+    private const string MediaFtsBody = "new.name || ' ' || new.description || ' ' || " +
+        "(SELECT coalesce(group_concat(value, ' '), '') FROM json_each(new.tags_json))";
+
+    private const string Schema = $"""
         PRAGMA journal_mode = WAL;
         CREATE TABLE IF NOT EXISTS settings (key TEXT PRIMARY KEY, value TEXT NOT NULL);
 
@@ -49,14 +55,12 @@ public sealed class LocalLibraryService : IAsyncDisposable
             attributes_json TEXT NOT NULL, UNIQUE (account_id, sku));
         CREATE VIRTUAL TABLE IF NOT EXISTS products_fts USING fts5 (body, tokenize = 'trigram');
         CREATE TRIGGER IF NOT EXISTS products_ai AFTER INSERT ON products BEGIN
-            INSERT INTO products_fts (rowid, body) VALUES (new.id, new.name || ' ' || new.sku || ' ' || new.category
-                || ' ' || (SELECT coalesce(group_concat(key || ' ' || value, ' '), '') FROM json_each(new.attributes_json))); END;
+            INSERT INTO products_fts (rowid, body) VALUES (new.id, {ProductFtsBody}); END;
         CREATE TRIGGER IF NOT EXISTS products_ad AFTER DELETE ON products BEGIN
             DELETE FROM products_fts WHERE rowid = old.id; END;
         CREATE TRIGGER IF NOT EXISTS products_au AFTER UPDATE ON products BEGIN
             DELETE FROM products_fts WHERE rowid = old.id;
-            INSERT INTO products_fts (rowid, body) VALUES (new.id, new.name || ' ' || new.sku || ' ' || new.category
-                || ' ' || (SELECT coalesce(group_concat(key || ' ' || value, ' '), '') FROM json_each(new.attributes_json))); END;
+            INSERT INTO products_fts (rowid, body) VALUES (new.id, {ProductFtsBody}); END;
 
         CREATE TABLE IF NOT EXISTS media_assets (
             id INTEGER PRIMARY KEY, name TEXT NOT NULL, path TEXT NOT NULL, mime TEXT NOT NULL,
@@ -64,14 +68,12 @@ public sealed class LocalLibraryService : IAsyncDisposable
         CREATE INDEX IF NOT EXISTS media_assets_path ON media_assets (path);
         CREATE VIRTUAL TABLE IF NOT EXISTS media_assets_fts USING fts5 (body, tokenize = 'trigram');
         CREATE TRIGGER IF NOT EXISTS media_assets_ai AFTER INSERT ON media_assets BEGIN
-            INSERT INTO media_assets_fts (rowid, body) VALUES (new.id, new.name || ' ' || new.description
-                || ' ' || (SELECT coalesce(group_concat(value, ' '), '') FROM json_each(new.tags_json))); END;
+            INSERT INTO media_assets_fts (rowid, body) VALUES (new.id, {MediaFtsBody}); END;
         CREATE TRIGGER IF NOT EXISTS media_assets_ad AFTER DELETE ON media_assets BEGIN
             DELETE FROM media_assets_fts WHERE rowid = old.id; END;
         CREATE TRIGGER IF NOT EXISTS media_assets_au AFTER UPDATE ON media_assets BEGIN
             DELETE FROM media_assets_fts WHERE rowid = old.id;
-            INSERT INTO media_assets_fts (rowid, body) VALUES (new.id, new.name || ' ' || new.description
-                || ' ' || (SELECT coalesce(group_concat(value, ' '), '') FROM json_each(new.tags_json))); END;
+            INSERT INTO media_assets_fts (rowid, body) VALUES (new.id, {MediaFtsBody}); END;
         """;
 
     private const string ProductColumns = "p.id, p.account_id, p.sku, p.name, p.price_cents, p.stock, p.category, p.attributes_json";

@@ -41,9 +41,8 @@ public sealed class QwenEmbeddingClient : IEmbeddingProvider
         }
 
         var vectors = new List<float[]>(texts.Count);
-        for (int start = 0; start < texts.Count; start += BatchSize)
+        foreach (var batch in texts.Chunk(BatchSize))
         {
-            var batch = texts.Skip(start).Take(BatchSize).ToArray();
             using var request = new HttpRequestMessage(HttpMethod.Post, "embeddings")
             {
                 Content = new StringContent(JsonSerializer.Serialize(new { model = _model, input = batch }), Encoding.UTF8, "application/json"),
