@@ -1,5 +1,6 @@
 using System.Collections.Concurrent;
 using System.Text.Json;
+using static Calnolin.Client.Services.BrowserStepDescription;
 
 namespace Calnolin.Client.Services;
 
@@ -102,7 +103,7 @@ public sealed class BrowserTaskExecutor
             case "browser.task.resume":
                 return RunAsync(envelope, ReadInt(envelope.Data, "step"));
             case "browser.task.cancel":
-                CancelLocal(Read(envelope.Data, "task_id") ?? string.Empty, Read(envelope.Data, "reason") ?? "server_cancel");
+                CancelLocal(ReadString(envelope.Data, "task_id") ?? string.Empty, ReadString(envelope.Data, "reason") ?? "server_cancel");
                 return Task.CompletedTask;
             case "browser.task.approval.required":
                 return ApproveAsync(envelope);
@@ -125,7 +126,7 @@ public sealed class BrowserTaskExecutor
     private async Task RunAsync(ServerEnvelope envelope, int done)
     {
         var data = envelope.Data;
-        var run = new TaskRun(Read(data, "task_id") ?? string.Empty, envelope.RequestId, Read(data, "goal") ?? string.Empty, Read(data, "source") ?? string.Empty);
+        var run = new TaskRun(ReadString(data, "task_id") ?? string.Empty, envelope.RequestId, ReadString(data, "goal") ?? string.Empty, ReadString(data, "source") ?? string.Empty);
         if (!_runs.TryAdd(run.TaskId, run))
         {
             return;
@@ -145,7 +146,7 @@ public sealed class BrowserTaskExecutor
         try
         {
             await ReportAsync(run.TaskId, run.RequestId, step, total, "开始任务：" + run.Goal, "running");
-            var startUrl = Read(data, "start_url");
+            var startUrl = ReadString(data, "start_url");
             if (!string.IsNullOrEmpty(startUrl))
             {
                 await RunStepAsync(JsonSerializer.SerializeToElement(new { action = "navigate", url = startUrl }), page, cancellationToken);
@@ -199,7 +200,7 @@ public sealed class BrowserTaskExecutor
                 history.Add(new
                 {
                     step,
-                    action = Read(next, "action") ?? string.Empty,
+                    action = ReadString(next, "action") ?? string.Empty,
                     description,
                     output = output.Length > MaxOutputChars ? output[..MaxOutputChars] : output
                 });
@@ -234,12 +235,12 @@ public sealed class BrowserTaskExecutor
     /// <summary>执行一步，返回该步读到的文本；失败一律抛 BrowserStepException。</summary>
     private async Task<string> RunStepAsync(JsonElement step, PageState page, CancellationToken cancellationToken)
     {
-        var action = Read(step, "action") ?? string.Empty;
+        var action = ReadString(step, "action") ?? string.Empty;
         try
         {
             if (action == "navigate")
             {
-                var url = Read(step, "url");
+                var url = ReadString(step, "url");
                 if (string.IsNullOrEmpty(url))
                 {
                     throw new BrowserStepException("BROWSER_STEP_INVALID", "navigate 步骤缺少 url");
@@ -255,9 +256,9 @@ public sealed class BrowserTaskExecutor
                 throw new BrowserStepException("execution_failed", "当前浏览器后端只支持打开页面");
             }
 
-            var selector = Read(step, "selector");
-            var reference = Read(step, "ref");
-            var value = Read(step, "value");
+            var selector = ReadString(step, "selector");
+            var reference = ReadString(step, "ref");
+            var value = ReadString(step, "value");
             string method;
             object parameters;
             switch (action)
@@ -268,7 +269,7 @@ public sealed class BrowserTaskExecutor
                     break;
                 case "download":
                     method = "download";
-                    parameters = new { url = Read(step, "url"), selector, @ref = reference, save_as = Read(step, "save_as") };
+                    parameters = new { url = ReadString(step, "url"), selector, @ref = reference, save_as = ReadString(step, "save_as") };
                     break;
                 case "extract":
                     method = "dom.html";
@@ -285,16 +286,16 @@ public sealed class BrowserTaskExecutor
                 case "assert":
                 case "wait":
                     method = "dom." + action;
-                    parameters = new { selector, @ref = reference, value, key = Read(step, "key") };
+                    parameters = new { selector, @ref = reference, value, key = ReadString(step, "key") };
                     break;
                 default:
                     throw new BrowserStepException("BROWSER_STEP_INVALID", "未知的浏览器步骤：" + action);
             }
 
             var result = await commands.ExecuteAsync(method, parameters, cancellationToken);
-            page.Url = Read(result, "url") ?? page.Url;
-            page.Title = Read(result, "title") ?? page.Title;
-            return Read(result, "text") ?? Read(result, "html") ?? string.Empty;
+            page.Url = ReadString(result, "url") ?? page.Url;
+            page.Title = ReadString(result, "title") ?? page.Title;
+            return ReadString(result, "text") ?? ReadString(result, "html") ?? string.Empty;
         }
         catch (Exception ex) when (ex is not BrowserStepException and not OperationCanceledException)
         {
@@ -306,13 +307,13 @@ public sealed class BrowserTaskExecutor
     {
         var data = envelope.Data;
         var request = new BrowserApprovalRequest(
-            Read(data, "task_id") ?? string.Empty,
+            ReadString(data, "task_id") ?? string.Empty,
             ReadInt(data, "step"),
             ReadInt(data, "total"),
-            Read(data, "action") ?? string.Empty,
-            Read(data, "description") ?? string.Empty,
-            Read(data, "site") ?? string.Empty,
-            Read(data, "page_title") ?? string.Empty,
+            ReadString(data, "action") ?? string.Empty,
+            ReadString(data, "description") ?? string.Empty,
+            ReadString(data, "site") ?? string.Empty,
+            ReadString(data, "page_title") ?? string.Empty,
             data.GetProperty("expires_at").GetDateTimeOffset());
         _runs.TryGetValue(request.TaskId, out var run);
         TaskCompletionSource? gate = null;
@@ -383,11 +384,6 @@ public sealed class BrowserTaskExecutor
             _notify("浏览器任务无法回报服务端：" + ex.Message, true);
         }
     }
-
-    private static string? Read(JsonElement element, string name) =>
-        element.ValueKind == JsonValueKind.Object && element.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.String
-            ? value.GetString()
-            : null;
 
     private static int ReadInt(JsonElement element, string name) =>
         element.ValueKind == JsonValueKind.Object && element.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.Number && value.TryGetInt32(out var number)

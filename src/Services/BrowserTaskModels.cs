@@ -154,7 +154,7 @@ public static class BrowserStepDescription
     /// Missing properties, non-object elements and non-string values all read as null, and numbers
     /// are not converted.
     /// </summary>
-    private static string? ReadString(JsonElement element, string name) =>
+    internal static string? ReadString(JsonElement element, string name) =>
         element.ValueKind == JsonValueKind.Object
         && element.TryGetProperty(name, out var value)
         && value.ValueKind == JsonValueKind.String

@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.Net.WebSockets;
 using System.Text.Json;
+using static Calnolin.Client.Services.BrowserStepDescription;
 using System.Text.Json.Serialization;
 
 namespace Calnolin.Client.Services;
@@ -71,8 +72,6 @@ public sealed class CdpBrowserProvider : IBrowserProvider, IBrowserCommandProvid
 
     private static readonly JsonSerializerOptions WriteOptions = new() { DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull };
     private readonly SemaphoreSlim _lock = new(1, 1);
-    /// <summary>只借用扩展桥对上传文件的校验（目录、存在、大小），不启动它的监听。</summary>
-    private readonly LocalBrowserBridge _uploads = new(0);
     private Process? _process;
     private string? _userDataDir;
     private ClientWebSocket? _socket;
@@ -116,7 +115,8 @@ public sealed class CdpBrowserProvider : IBrowserProvider, IBrowserCommandProvid
                 var files = new List<string>();
                 foreach (var file in args.GetProperty("files").EnumerateArray())
                 {
-                    files.Add((await _uploads.RegisterUploadAsync(file.GetProperty("path").GetString() ?? string.Empty, cancellationToken)).Path);
+                    // The extension bridge's upload checks (root, existence, size, readable).
+                    files.Add((await LocalBrowserBridge.CheckUploadAsync(file.GetProperty("path").GetString() ?? string.Empty, ExtensionBrowserProvider.DefaultMaxUploadBytes)).FullPath);
                 }
                 var element = await RunPageScriptAsync("dom.find", args, false, cancellationToken);
                 if (!element.TryGetProperty("objectId", out var objectId))
@@ -190,11 +190,11 @@ public sealed class CdpBrowserProvider : IBrowserProvider, IBrowserCommandProvid
         var input = new
         {
             method,
-            selector = Read(args, "selector"),
-            @ref = Read(args, "ref"),
-            value = Read(args, "value"),
-            key = Read(args, "key"),
-            url = Read(args, "url")
+            selector = ReadString(args, "selector"),
+            @ref = ReadString(args, "ref"),
+            value = ReadString(args, "value"),
+            key = ReadString(args, "key"),
+            url = ReadString(args, "url")
         };
         return EvaluateAsync(PageScript + "(" + JsonSerializer.Serialize(input) + ")", cancellationToken, byValue);
     }
@@ -218,7 +218,7 @@ public sealed class CdpBrowserProvider : IBrowserProvider, IBrowserCommandProvid
         var value = remoteObject.TryGetProperty("value", out var v) ? v : default;
         if (value.ValueKind == JsonValueKind.Object && value.TryGetProperty("error", out var code))
         {
-            throw new BrowserStepException(code.GetString() ?? string.Empty, Read(value, "message") ?? "浏览器执行失败");
+            throw new BrowserStepException(code.GetString() ?? string.Empty, ReadString(value, "message") ?? "浏览器执行失败");
         }
         return value;
     }
@@ -254,7 +254,7 @@ public sealed class CdpBrowserProvider : IBrowserProvider, IBrowserCommandProvid
             }
             if (root.TryGetProperty("error", out var error))
             {
-                throw new BrowserStepException("execution_failed", Read(error, "message") ?? method);
+                throw new BrowserStepException("execution_failed", ReadString(error, "message") ?? method);
             }
             return root.GetProperty("result").Clone();
         }
@@ -369,11 +369,6 @@ public sealed class CdpBrowserProvider : IBrowserProvider, IBrowserCommandProvid
         }
     }
 
-    private static string? Read(JsonElement element, string name) =>
-        element.ValueKind == JsonValueKind.Object && element.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.String
-            ? value.GetString()
-            : null;
-
     public async ValueTask DisposeAsync()
     {
         if (_socket is { State: WebSocketState.Open })
@@ -390,7 +385,6 @@ public sealed class CdpBrowserProvider : IBrowserProvider, IBrowserCommandProvid
         _socket?.Dispose();
         _socket = null;
         StopBrowser();
-        await _uploads.DisposeAsync();
         _lock.Dispose();
     }
 }

@@ -260,6 +260,32 @@ internal sealed class LocalBrowserBridge : IAsyncDisposable
     /// <returns>上传登记项</returns>
     public async Task<UploadEntry> RegisterUploadAsync(string localPath, CancellationToken cancellationToken)
     {
+        var (fullPath, size) = await CheckUploadAsync(localPath, _maxUploadBytes);
+        var token = Convert.ToHexString(RandomNumberGenerator.GetBytes(32)).ToLowerInvariant();
+        var now = DateTimeOffset.UtcNow;
+        // Expired entries are purged only when a new upload is registered; links that are never
+        // fetched stay in memory until then.
+        foreach (var stale in _uploads.Where(item => item.Value.ExpiresAt <= now).Select(item => item.Key).ToArray())
+        {
+            _uploads.TryRemove(stale, out _);
+        }
+
+        var entry = new UploadEntry(
+            Path: fullPath,
+            Name: Path.GetFileName(fullPath),
+            Mime: MimeFor(fullPath),
+            Size: size,
+            URL: $"http://127.0.0.1:{_port}{UploadPathPrefix}{token}",
+            ExpiresAt: now.AddSeconds(60));
+        _uploads[token] = entry;
+        return entry;
+    }
+
+    /// <summary>
+    /// 校验上传文件（路径有效、位于允许目录、存在、不超上限、可读），返回完整路径与大小
+    /// </summary>
+    internal static async Task<(string FullPath, long Size)> CheckUploadAsync(string localPath, long maxUploadBytes)
+    {
         string fullPath;
         try
         {
@@ -281,11 +307,11 @@ internal sealed class LocalBrowserBridge : IAsyncDisposable
         }
 
         var size = new FileInfo(fullPath).Length;
-        if (size > _maxUploadBytes)
+        if (size > maxUploadBytes)
         {
             // The size shown in the message uses integer division: a 20971520-byte limit shows 20,
             // and a 1.5 MB limit shows 1.
-            throw new BrowserStepException("BROWSER_UPLOAD_TOO_LARGE", $"上传文件超过上限 {_maxUploadBytes / 1048576} MB：{Path.GetFileName(fullPath)}");
+            throw new BrowserStepException("BROWSER_UPLOAD_TOO_LARGE", $"上传文件超过上限 {maxUploadBytes / 1048576} MB：{Path.GetFileName(fullPath)}");
         }
 
         try
@@ -299,24 +325,7 @@ internal sealed class LocalBrowserBridge : IAsyncDisposable
             throw new BrowserStepException("BROWSER_UPLOAD_FILE_MISSING", "上传文件无法读取：" + exception.Message);
         }
 
-        var token = Convert.ToHexString(RandomNumberGenerator.GetBytes(32)).ToLowerInvariant();
-        var now = DateTimeOffset.UtcNow;
-        // Expired entries are purged only when a new upload is registered; links that are never
-        // fetched stay in memory until then.
-        foreach (var stale in _uploads.Where(item => item.Value.ExpiresAt <= now).Select(item => item.Key).ToArray())
-        {
-            _uploads.TryRemove(stale, out _);
-        }
-
-        var entry = new UploadEntry(
-            Path: fullPath,
-            Name: Path.GetFileName(fullPath),
-            Mime: MimeFor(fullPath),
-            Size: size,
-            URL: $"http://127.0.0.1:{_port}{UploadPathPrefix}{token}",
-            ExpiresAt: now.AddSeconds(60));
-        _uploads[token] = entry;
-        return entry;
+        return (fullPath, size);
     }
 
     /// <summary>
