@@ -1,7 +1,7 @@
 namespace Calnolin.Client.Services;
 
 /// <summary>
-/// 素材库接受的本地文件类型（与素材库文件选择框一致）及其 MIME。
+/// 素材库接受的本地文件类型（素材库文件选择框也用它）及其 MIME。
 /// </summary>
 public static class LocalMediaFiles
 {
@@ -22,6 +22,9 @@ public static class LocalMediaFiles
         [".m4v"] = "video/x-m4v",
         [".webm"] = "video/webm",
     };
+
+    /// <summary>The extensions with their dot, images first, in the order listed above.</summary>
+    public static IEnumerable<string> Extensions => Mimes.Keys;
 
     public static bool IsSupported(string path) => Mimes.ContainsKey(Path.GetExtension(path));
 

@@ -18,12 +18,6 @@ namespace Calnolin.Client.Views;
 public partial class MediaLibraryView : UserControl
 {
     /// <summary>
-    /// Extensions without dots or wildcards; the add dialog turns them into "*.ext" patterns.
-    /// </summary>
-    private static readonly string[] ImageFilter = { "jpg", "jpeg", "png", "gif", "webp", "bmp", "heic", "svg" };
-    private static readonly string[] VideoFilter = { "mp4", "mov", "avi", "mkv", "m4v", "webm" };
-
-    /// <summary>
     /// Defaults to false. It is true only while a file drag is over the view, so the XAML can bind
     /// a drop highlight to it.
     /// </summary>
@@ -94,8 +88,8 @@ public partial class MediaLibraryView : UserControl
 
     private async void OnAddImagesClick(object sender, RoutedEventArgs e)
     {
-        // Builds one dialog entry covering both lists, e.g. "*.jpg;*.jpeg;…;*.webm".
-        var filter = string.Join(";", ImageFilter.Concat(VideoFilter).Select(extension => $"*.{extension}"));
+        // Builds one dialog entry covering the library's extensions, e.g. "*.jpg;*.jpeg;…;*.webm".
+        var filter = string.Join(";", LocalMediaFiles.Extensions.Select(extension => $"*{extension}"));
         var dialog = new OpenFileDialog
         {
             Title = "选择要添加的图片 / 视频",

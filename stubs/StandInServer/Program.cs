@@ -520,6 +520,7 @@ sealed class State(string email, string password)
         lock (this)
         {
             var calls = CallJobs.Count(j => j.Status == "completed");
+            long videoLeft = CreativeRemaining("video"), imageLeft = CreativeRemaining("image");
             return new
             {
                 plan_name = Seed.Plans[0].Name, status = "active", expires_at = _started.AddDays(30),
@@ -527,8 +528,8 @@ sealed class State(string email, string password)
                 {
                     call_seconds = calls * 30, included_call_minutes = 1000, remaining_call_seconds = 60000 - calls * 30, call_count = calls,
                     period_start = periodStart, period_end = periodStart.AddMonths(1),
-                    creative_video_used = Seed.VideoMonthly - CreativeRemaining("video"), creative_image_used = Seed.ImageMonthly - CreativeRemaining("image"),
-                    creative_video_remaining = CreativeRemaining("video"), creative_image_remaining = CreativeRemaining("image"),
+                    creative_video_used = Seed.VideoMonthly - videoLeft, creative_image_used = Seed.ImageMonthly - imageLeft,
+                    creative_video_remaining = videoLeft, creative_image_remaining = imageLeft,
                 },
                 entitlements = new Dictionary<string, long> { ["creative_video_monthly"] = Seed.VideoMonthly, ["creative_image_monthly"] = Seed.ImageMonthly },
             };

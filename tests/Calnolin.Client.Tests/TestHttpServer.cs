@@ -14,7 +14,6 @@ public sealed class TestHttpServer : IDisposable
 
     private readonly HttpListener _listener;
     private readonly Func<Request, Response> _handler;
-    private readonly Task _loop;
 
     public List<Request> Requests { get; } = new();
     public string BaseUrl { get; }
@@ -32,7 +31,7 @@ public sealed class TestHttpServer : IDisposable
             try { _listener.Start(); break; }
             catch (HttpListenerException) when (attempt < 20) { }
         }
-        _loop = Task.Run(LoopAsync);
+        _ = Task.Run(LoopAsync);
     }
 
     /// <summary>The API base the clients are given: the server root plus "api/v1".</summary>
