@@ -53,7 +53,7 @@ public sealed class MicrophoneRecorder : IRecorder, IDisposable
                 _finished = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
                 waveIn.StartRecording();
             }
-            catch (Exception ex) when (ex is not RecorderException)
+            catch (Exception ex)
             {
                 _waveIn = null;
                 _writer?.Dispose();
@@ -95,7 +95,7 @@ public sealed class MicrophoneRecorder : IRecorder, IDisposable
                 _waveIn?.StopRecording();
             }
         }
-        LevelChanged?.Invoke(this, Math.Min(peak, 1));
+        LevelChanged?.Invoke(this, peak);
     }
 
     private void OnRecordingStopped(object? sender, StoppedEventArgs e)
