@@ -61,7 +61,8 @@ public sealed class BrowserMcpClient : IBrowserProvider, IAsyncDisposable
 
     private async Task EnsureStartedAsync(CancellationToken cancellationToken)
     {
-        // A dead process forces a full restart and handshake even though _initialized stays true.
+        // A dead process, or one whose handshake never finished, forces a full restart and
+        // handshake.
         if (_process is { HasExited: false } && _initialized)
         {
             return;
@@ -84,6 +85,14 @@ public sealed class BrowserMcpClient : IBrowserProvider, IAsyncDisposable
             StandardInputEncoding = new UTF8Encoding(false),
             StandardOutputEncoding = new UTF8Encoding(false)
         };
+        // A process left by a dead or half-finished session is ended first, and the new one must
+        // finish its own handshake.
+        _initialized = false;
+        if (_process is not null)
+        {
+            try { if (!_process.HasExited) _process.Kill(entireProcessTree: true); } catch { }
+            _process.Dispose();
+        }
         _process = Process.Start(startInfo) ?? throw new InvalidOperationException("无法启动 browser-mcp.exe");
         _stdin = _process.StandardInput;
         _stdout = _process.StandardOutput;

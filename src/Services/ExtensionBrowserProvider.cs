@@ -482,6 +482,15 @@ internal sealed class LocalBrowserBridge : IAsyncDisposable
                 continue;
             }
 
+            // 网页（http/https 等来源）不得连入；只收扩展来源（chrome-extension:// 等）或不带 Origin 的本机程序
+            if (context.Request.Headers["Origin"] is { } origin
+                && !(Uri.TryCreate(origin, UriKind.Absolute, out var originUri) && originUri.Scheme.EndsWith("-extension", StringComparison.OrdinalIgnoreCase)))
+            {
+                context.Response.StatusCode = (int)HttpStatusCode.Forbidden;
+                context.Response.Close();
+                continue;
+            }
+
             HttpListenerWebSocketContext webSocketContext;
             try
             {

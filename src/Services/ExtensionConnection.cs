@@ -196,7 +196,7 @@ internal sealed class ExtensionConnection : IAsyncDisposable
     public async Task<JsonElement> SendCommandAsync(string method, object? parameters, TimeSpan timeout, CancellationToken cancellationToken)
     {
         // Ids run cmd_1, cmd_2 and so on, counted per connection.
-        var id = $"cmd_{++_nextID}";
+        var id = $"cmd_{Interlocked.Increment(ref _nextID)}";
         var pending = new TaskCompletionSource<JsonElement>(TaskCreationOptions.RunContinuationsAsynchronously);
         // Registered before sending so that a result arriving at once still finds its slot.
         _pending[id] = pending;

@@ -217,6 +217,9 @@ public sealed class AccountViewModel : ObservableObject
         // Exchange returns the old value, so a call made while a refresh is in flight returns at
         // once instead of waiting for it.
         if (Interlocked.Exchange(ref _refreshing, 1) == 1) return;
+        // Reset (sign out) or a checkout takes a new session; answers that arrive after it are
+        // dropped, so they can't bring the previous account back.
+        var session = Volatile.Read(ref _session);
         OnPropertyChanged(nameof(IsRefreshing));
         OnPropertyChanged(nameof(SignedIn));
         RaiseCommands();
@@ -227,6 +230,7 @@ public sealed class AccountViewModel : ObservableObject
             var subscription = await _api.GetSubscriptionAsync();
             var plans = await _api.ListPlansAsync();
             var orders = await _api.ListOrdersAsync();
+            if (session != Volatile.Read(ref _session)) return;
             _subscription = subscription;
             // The current plan is matched by name, giving 0 when there is no subscription or no
             // plan of that name, so no item is marked current.
@@ -244,7 +248,7 @@ public sealed class AccountViewModel : ObservableObject
         }
         catch (Exception ex)
         {
-            ErrorText = ex.Message;
+            if (session == Volatile.Read(ref _session)) ErrorText = ex.Message;
         }
         finally
         {

@@ -37,6 +37,7 @@ public sealed class ChatViewModel : ObservableObject
     private readonly Func<TokenPair> _token;
     private readonly ChatHistoryStore _history;
     private readonly CancellationTokenSource _lifetime = new();
+    private readonly Task _loading;
     private List<ChatSessionRecord> _sessions = new();
     private string? _currentSessionId;
     private string _errorText;
@@ -53,7 +54,7 @@ public sealed class ChatViewModel : ObservableObject
         _token = token;
         _history = history ?? new ChatHistoryStore();
         SendCommand = new AsyncRelayCommand(SendAsync, () => !IsSending);
-        NewSessionCommand = new AsyncRelayCommand(NewSessionAsync);
+        NewSessionCommand = new AsyncRelayCommand(NewSessionAsync, () => !IsSending);
         ResendCommand = new AsyncRelayCommand<ChatBubble>(bubble => RepeatAsync(bubble));
         RegenerateCommand = new AsyncRelayCommand<ChatBubble>(bubble => RepeatAsync(bubble));
         ToggleHistoryCommand = new AsyncRelayCommand(() =>
@@ -63,8 +64,8 @@ public sealed class ChatViewModel : ObservableObject
         });
         OpenSessionCommand = new AsyncRelayCommand<ChatSessionRecord>(OpenSessionAsync, _ => !IsSending);
         DeleteSessionCommand = new AsyncRelayCommand<ChatSessionRecord>(DeleteSessionAsync, _ => !IsSending);
-        // The session list fills in after construction completes.
-        _ = LoadSessionsAsync();
+        // The session list fills in after construction completes; saves wait for it.
+        _loading = LoadSessionsAsync();
     }
 
     public bool IsHistoryOpen
@@ -125,10 +126,12 @@ public sealed class ChatViewModel : ObservableObject
         get => _isSending;
         private set
         {
-            // Refreshing CanExecute disables send, open and delete while a reply is in flight.
+            // Refreshing CanExecute disables send, new chat, open and delete while a reply is in
+            // flight.
             if (SetProperty(ref _isSending, value))
             {
                 SendCommand.RaiseCanExecuteChanged();
+                NewSessionCommand.RaiseCanExecuteChanged();
                 OpenSessionCommand.RaiseCanExecuteChanged();
                 DeleteSessionCommand.RaiseCanExecuteChanged();
             }
@@ -239,6 +242,8 @@ public sealed class ChatViewModel : ObservableObject
 
     private async Task PersistAsync()
     {
+        // A save before the stored sessions have loaded would write over them.
+        await _loading;
         // Empty bubbles are skipped, e.g. a pending reply still blank when AppendAssistantNote
         // saves mid-send.
         var messages = Bubbles

@@ -444,6 +444,12 @@ public sealed class CreativeChatViewModel : ObservableObject
         // Cleared before any await so repeated clicks do nothing. A failed retry adds a fresh
         // retryable message rather than re-enabling this one.
         msg.CanRetry = false;
+        // The retry takes over the engine's parameters, so a confirm card or chip bubble still
+        // open would go on with the retry's; it is closed as a new case or free start does.
+        DeactivateActive();
+        Stage = CreativeChatStage.Submitted;
+        ConfirmCommand.RaiseCanExecuteChanged();
+        UploadCommand.RaiseCanExecuteChanged();
         // The reference template is restored or cleared first. Kind, goal and style are set after
         // it, so the snapshot values are the ones left in the engine.
         if (msg.RetryTemplate is { } template)

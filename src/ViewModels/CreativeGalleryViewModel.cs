@@ -108,6 +108,10 @@ public sealed class CreativeGalleryViewModel : ObservableObject
     private int _total;
     private int _page;
     /// <summary>
+    /// Bumped by a filter change and by Reset: a load of an older generation writes nothing more.
+    /// </summary>
+    private int _generation;
+    /// <summary>
     /// Last server total per filter, so tab counts seen earlier stay visible after switching
     /// filters.
     /// </summary>
@@ -157,6 +161,10 @@ public sealed class CreativeGalleryViewModel : ObservableObject
             OnPropertyChanged(nameof(IsVideoFilter));
             OnPropertyChanged(nameof(IsImageFilter));
             NotifyCounts();
+            // The load still running (its list or its previews) is of the old filter; it gives
+            // way, so this reload isn't skipped.
+            _generation++;
+            IsLoading = false;
             _ = LoadAsync(true);
         }
     }
@@ -250,6 +258,8 @@ public sealed class CreativeGalleryViewModel : ObservableObject
     /// </summary>
     public void Reset()
     {
+        _generation++;
+        IsLoading = false;
         _kindFilter = null;
         OnPropertyChanged(nameof(KindFilter));
         OnPropertyChanged(nameof(IsAllFilter));
@@ -272,12 +282,14 @@ public sealed class CreativeGalleryViewModel : ObservableObject
         if (!_signedIn() || IsLoading) return;
         IsLoading = true;
         ErrorText = string.Empty;
+        var generation = _generation;
         try
         {
             // Reset restarts at page 1. _page advances only after a successful fetch, so a failed
             // load-more retries the same page.
             var page = reset ? 1 : _page + 1;
             var fetched = await _api.ListGalleryAsync(page, PageSize, _kindFilter);
+            if (generation != _generation) return;
             // Cleared after the await, so the old list stays visible during the fetch and is kept
             // if it throws.
             if (reset) Items.Clear();
@@ -304,8 +316,8 @@ public sealed class CreativeGalleryViewModel : ObservableObject
             // finished or failed.
             await LoadImagePreviewsAsync(incoming);
         }
-        catch (System.Exception e) { ErrorText = e.Message; }
-        finally { IsLoading = false; }
+        catch (System.Exception e) { if (generation == _generation) ErrorText = e.Message; }
+        finally { if (generation == _generation) IsLoading = false; }
     }
 
     private static async Task LoadPosterAsync(CreativeGalleryItem item)

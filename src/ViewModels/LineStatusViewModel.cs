@@ -19,7 +19,10 @@ public sealed record LineItem(DeviceLine Model)
 
     public bool IsOnline => Model.Online;
 
-    public bool IsBusy => Model.CallState is "ringing" or "active";
+    /// <summary>
+    /// Offline overrides any call state, as in <see cref="StateText"/>.
+    /// </summary>
+    public bool IsBusy => Model.Online && Model.CallState is "ringing" or "active";
 
     /// <summary>
     /// Offline overrides any call state. Unrecognized states read as idle.
@@ -175,16 +178,20 @@ public sealed class LineStatusViewModel : ObservableObject
         }
 
         OnPropertyChanged(nameof(IsRefreshing));
+        // Reset (sign out) or leaving the page takes a new session; a list that arrives after it
+        // is dropped, so it can't bring the previous account's lines back.
+        var session = Volatile.Read(ref _session);
         try
         {
             var items = await _api.ListAsync(CancellationToken.None);
+            if (session != Volatile.Read(ref _session)) return;
             Replace(items);
             ErrorText = string.Empty;
         }
         catch (Exception ex)
         {
             // The previous lines stay shown when a refresh fails.
-            ErrorText = ex.Message;
+            if (session == Volatile.Read(ref _session)) ErrorText = ex.Message;
         }
         finally
         {
@@ -232,7 +239,7 @@ public sealed class LineStatusViewModel : ObservableObject
             : $"{Lines.Count} 条线路 · {OnlineCount} 在线"
                 + (BusyCount > 0 ? $" · {BusyCount} 通话中" : OnlineCount == 0 ? " · 全部离线" : string.Empty);
         // An active call is preferred over a ringing one for CallStatus.
-        var primary = Lines.FirstOrDefault(line => line.Model.CallState == "active")
+        var primary = Lines.FirstOrDefault(line => line.IsBusy && line.Model.CallState == "active")
             ?? Lines.FirstOrDefault(line => line.IsBusy);
         CallStatus = primary is not null
             ? primary.StateText + (string.IsNullOrEmpty(primary.Model.CallerPhone) ? string.Empty : " · " + primary.Model.CallerPhone)

@@ -1063,9 +1063,7 @@ public sealed class MainViewModel : ICreativeChatShell, INotifyPropertyChanged, 
         await Knowledge.DisposeAsync();
         await Media.DisposeAsync();
         await _localLibrary.DisposeAsync();
-        // The token store is cleared on dispose, so the stored sign-in does not outlive this
-        // instance.
-        _tokens.Clear();
+        // The token store is kept, so the next start restores the stored sign-in; Logout clears it.
     }
 
     private static IEmbeddingProvider? CreateEmbeddingProvider()

@@ -549,6 +549,9 @@ public sealed class OutboundCallViewModel : ObservableObject
         try
         {
             var jobs = await _callJobs.ListAsync(batchId: batchId);
+            // Another batch selected or submitted, or a sign-out, while this was in flight: the
+            // answer is for a batch no longer shown.
+            if (batchId != CurrentBatchId) return;
             // The list is cleared only after the fetch succeeds, so a failed refresh keeps the
             // last jobs on screen next to BatchError.
             BatchJobs.Clear();
@@ -562,7 +565,7 @@ public sealed class OutboundCallViewModel : ObservableObject
         }
         catch (Exception ex)
         {
-            BatchError = ex.Message;
+            if (batchId == CurrentBatchId) BatchError = ex.Message;
         }
         finally
         {

@@ -21,6 +21,8 @@ public sealed class ProductViewModel : ObservableObject
 
     private readonly LocalLibraryService _library;
     private readonly Func<ulong> _accountId;
+    /// <summary>Bumped each time the first page replaces the list; an older load-more page is dropped.</summary>
+    private int _listVersion;
 
     public ProductViewModel(LocalLibraryService library, Func<ulong> accountId)
     {
@@ -136,6 +138,7 @@ public sealed class ProductViewModel : ObservableObject
             var items = await _library.ListProductsAsync(account, CategoryFilter, PageSize, 0);
             var total = await _library.CountProductsAsync(account, CategoryFilter);
             Products.Clear();
+            _listVersion++;
             foreach (var product in items) Products.Add(product);
             TotalCount = total;
             // A full page means more rows may exist. When the total is an exact multiple of 50,
@@ -159,10 +162,12 @@ public sealed class ProductViewModel : ObservableObject
         // appending duplicate rows.
         if (!HasMore || IsLoadingMore) return;
         IsLoadingMore = true;
+        var version = _listVersion;
         try
         {
             var page = await _library.ListProductsAsync(
                 (long)_accountId(), CategoryFilter, PageSize, Products.Count);
+            if (version != _listVersion) return;
             foreach (var product in page) Products.Add(product);
             HasMore = page.Count >= PageSize;
         }

@@ -670,11 +670,13 @@ public sealed class VoiceViewModel : ObservableObject
 
     private async Task RunRecordClockAsync()
     {
-        var started = DateTimeOffset.UtcNow;
+        var started = _recordStarted;
         while (IsRecording)
         {
-            // Ticks every 200 ms. AcceptRecordingAsync overwrites the value with the exact length.
+            // Ticks every 200 ms. A stopped take keeps the exact length AcceptRecordingAsync wrote,
+            // and a newer take has its own clock.
             await Task.Delay(200);
+            if (!IsRecording || started != _recordStarted) return;
             RecordElapsed = DateTimeOffset.UtcNow - started;
         }
     }

@@ -228,8 +228,9 @@ public partial class KnowledgeView : System.Windows.Controls.UserControl
                 // The cap applies before filtering. A folder holding 500 files yields at most its
                 // first 200 in enumeration order, and possibly fewer once unsupported ones are
                 // removed. The list is built inside the try because a yield cannot sit in a try
-                // with a catch, and a lazy enumeration would throw later, outside it.
-                files = Directory.EnumerateFiles(path, "*", SearchOption.AllDirectories).Take(200).ToArray();
+                // with a catch, and a lazy enumeration would throw later, outside it. A subfolder
+                // that can't be read is skipped, as FolderMonitor does, and the rest still comes in.
+                files = Directory.EnumerateFiles(path, "*", new EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true, AttributesToSkip = 0 }).Take(200).ToArray();
             }
             catch (IOException)
             {

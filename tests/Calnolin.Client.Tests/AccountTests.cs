@@ -30,6 +30,12 @@ public class AccountTests
         Assert.Equal([false, true], account.Plans.Select(p => p.IsCurrent));
         Assert.Equal(("49 元", true), (account.Orders.Single().AmountText, account.Orders.Single().CanPay));
         Assert.Equal("", account.ErrorText);
+
+        // Signing out while a refresh is in flight: its late answers are dropped.
+        var refresh = account.RefreshAsync();
+        account.Reset();
+        await refresh;
+        Assert.Equal((false, 0, 0), (account.HasSubscription, account.Plans.Count, account.Orders.Count));
     }
 
     [Theory]

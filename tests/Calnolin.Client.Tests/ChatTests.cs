@@ -36,4 +36,19 @@ public class ChatTests
         Assert.True(reopened.Bubbles[3].Failed);
         File.Delete(path);
     }
+
+    [Fact]
+    public async Task ANoteBeforeTheHistoryHasLoadedKeepsTheStoredSessions()
+    {
+        var path = Path.Combine(Path.GetTempPath(), $"calnolin-chat-{Guid.NewGuid():N}.json");
+        var now = DateTimeOffset.Now;
+        await new ChatHistoryStore(path).SaveAsync([new ChatSessionRecord("old", "hi", now, now, [new("user", "hi", now, false)])]);
+        var chat = new ChatViewModel(new ChatService("http://127.0.0.1:9/api/v1"), () => null, new ChatHistoryStore(path));
+
+        chat.AppendAssistantNote("note");
+
+        for (var i = 0; i < 100 && chat.Sessions.Count < 2; i++) await Task.Delay(20);
+        Assert.Equal(2, (await new ChatHistoryStore(path).LoadAsync()).Count);
+        File.Delete(path);
+    }
 }

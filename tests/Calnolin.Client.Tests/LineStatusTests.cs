@@ -23,6 +23,12 @@ public class LineStatusTests
         lines.PropertyChanged += (_, e) => raised.Add(e.PropertyName);
         lines.Reset();
         Assert.Contains(nameof(lines.HasOnline), raised);
+
+        // Signing out while a refresh is in flight: its late list is dropped.
+        var refresh = lines.RefreshAsync();
+        lines.Reset();
+        await refresh;
+        Assert.Equal((0, "登录后查看线路状态"), (lines.Lines.Count, lines.SummaryText));
     }
 
     [Fact]

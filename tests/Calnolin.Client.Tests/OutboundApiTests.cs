@@ -34,6 +34,29 @@ public class OutboundApiTests
     }
 
     [Fact]
+    public async Task PastedNumbersGoOutAsABatchAndALatePollIsDroppedAfterSignOut()
+    {
+        using var server = new TestHttpServer(r => r.Method == "POST"
+            ? new(200, $$"""{"batch_id":"b 1","accepted":1,"duplicates":0,"invalid":[],"jobs":[{{Job}}]}""")
+            : new(200, $$"""{"items":[{{Job}}]}"""));
+        using var callJobs = new CallJobApiClient(server.ApiBase, Token);
+        using var scripts = new ScriptApiClient(server.ApiBase, Token);
+        using var contacts = new ContactApiClient(server.ApiBase, Token);
+        using var devices = new DeviceApiClient(server.ApiBase, Token);
+        var outbound = new OutboundCallViewModel(callJobs, scripts, contacts, devices, () => true);
+
+        outbound.ImportText = "13800138000";
+        await outbound.ParseImportCommand.ExecuteAsync(null);
+        await outbound.SubmitBatchCommand.ExecuteAsync(null);
+        Assert.Equal(("b 1", 1), (outbound.CurrentBatchId, outbound.BatchJobs.Count));
+
+        var poll = outbound.PollPendingAsync();
+        outbound.Reset();
+        await poll;
+        Assert.Equal((null, 0), (outbound.CurrentBatchId, outbound.BatchJobs.Count));
+    }
+
+    [Fact]
     public async Task BatchJobListAsksForItsBatch()
     {
         using var server = new TestHttpServer(_ => new(200, $$"""{"items":[{{Job}}]}"""));
