@@ -1,3 +1,4 @@
+using System.Net;
 using System.Net.WebSockets;
 using System.Text;
 using System.Text.Json;
@@ -12,9 +13,17 @@ public class ExtensionBrowserProviderTests
     [Fact]
     public async Task AWebPageIsRefusedAndTheExtensionOpensTheTab()
     {
-        var port = Random.Shared.Next(20000, 60000);
-        await using var provider = new ExtensionBrowserProvider(port);
-        await provider.StartAsync();
+        int port;
+        ExtensionBrowserProvider provider;
+        for (var attempt = 0; ; attempt++)
+        {
+            // A port that is taken is tried again with another, as TestHttpServer does.
+            port = Random.Shared.Next(20000, 60000);
+            provider = new ExtensionBrowserProvider(port);
+            try { await provider.StartAsync(); break; }
+            catch (HttpListenerException) when (attempt < 20) { await provider.DisposeAsync(); }
+        }
+        await using var started = provider;
         var bridge = new Uri($"ws://127.0.0.1:{port}/browser");
 
         using var page = new ClientWebSocket();
