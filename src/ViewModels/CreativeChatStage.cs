@@ -1,6 +1,6 @@
 namespace Calnolin.Client.ViewModels;
 
-/// <summary>简易创作对话分镜 Chat 模块的交互阶段（规格 04 §10.4.8；PRD §15.71）。</summary>
+/// <summary>简易创作对话分镜 Chat 模块的交互阶段。</summary>
 public enum CreativeChatStage
 {
     /// <summary>

@@ -8,17 +8,17 @@ namespace Calnolin.Client.ViewModels;
 
 /// <summary>
 /// 控制外呼页批量外呼的数据编排：话术加载、号码导入、批量提交与队列进度。
-/// 队列进度只在能力页处于活动态时才高频轮询（WP-H3.4 决策树）；队列展示不或缺（WP-H2.6）。
+/// 队列进度只在能力页处于活动态时才高频轮询；队列展示不或缺。
 /// </summary>
 public sealed class OutboundCallViewModel : ObservableObject
 {
-    /// <summary>队列进度自动刷新间隔（WP-H3.4 决策树：当前能力 5 秒轮询）。</summary>
+    /// <summary>队列进度自动刷新间隔（当前能力 5 秒轮询）。</summary>
     public static readonly TimeSpan DefaultPollInterval = TimeSpan.FromSeconds(5);
 
-    /// <summary>离线设备排队提示文案（WP-H2.4）。</summary>
+    /// <summary>离线设备排队提示文案。</summary>
     public const string QueueHintText = "设备离线，任务排队等待，上线后自动外呼";
 
-    /// <summary>超出单批上限时的提示文案（WP-H2.2）。</summary>
+    /// <summary>超出单批上限时的提示文案。</summary>
     public const string OverLimitHintText = "单批最多 500 个号码，超出部分已标记为非法，请移除后再提交";
 
     /// <summary>号码格式不合法时的提示文案。</summary>
@@ -30,7 +30,7 @@ public sealed class OutboundCallViewModel : ObservableObject
     /// <summary>最近批次最多保留条数（本会话内 ring buffer 大小）。</summary>
     private const int MaxRecentBatches = 10;
 
-    /// <summary>文本框号码文本的原始解析项；重复与非法都保留在列表里供审视（WP-H2.2），可按条删除。</summary>
+    /// <summary>文本框号码文本的原始解析项；重复与非法都保留在列表里供审视，可按条删除。</summary>
     private readonly List<string> _rawEntries = new();
 
     private readonly ICallJobApi _callJobs;
@@ -190,7 +190,7 @@ public sealed class OutboundCallViewModel : ObservableObject
 
     public ObservableCollection<ContactOption> Contacts { get; } = new();
 
-    /// <summary>已选剧本版本；留空则任务使用默认话术（WP-H2.1）。</summary>
+    /// <summary>已选剧本版本；留空则任务使用默认话术。</summary>
     public ScriptOption? SelectedScript
     {
         get => _selectedScript;
@@ -221,10 +221,10 @@ public sealed class OutboundCallViewModel : ObservableObject
         }
     }
 
-    /// <summary>没有已发布话术版本时给出「去话术管理发布」入口占位（WP-H2.1）。</summary>
+    /// <summary>没有已发布话术版本时给出「去话术管理发布」入口占位。</summary>
     public bool ShowScriptEmpty => !IsLoadingScripts && ScriptsError.Length == 0 && Scripts.Count == 0;
 
-    /// <summary>当前 org 无在线设备：任务仅排队（WP-H2.4）。</summary>
+    /// <summary>当前 org 无在线设备：任务仅排队。</summary>
     public bool NoOnlineDevice
     {
         get => _noOnlineDevice;
@@ -237,7 +237,7 @@ public sealed class OutboundCallViewModel : ObservableObject
         }
     }
 
-    /// <summary>离线排队提示文案（WP-H2.4），由 NoOnlineDevice 派生。</summary>
+    /// <summary>离线排队提示文案，由 NoOnlineDevice 派生。</summary>
     public string QueueHint => NoOnlineDevice ? QueueHintText : string.Empty;
 
     public string DevicesError
@@ -267,7 +267,7 @@ public sealed class OutboundCallViewModel : ObservableObject
         }
     }
 
-    /// <summary>提交按钮文案（WP-H2.3）。</summary>
+    /// <summary>提交按钮文案。</summary>
     public string SubmitButtonText => IsSubmitting ? "正在提交…" : "发起批量外呼";
 
     public string SubmitError
@@ -276,7 +276,7 @@ public sealed class OutboundCallViewModel : ObservableObject
         private set => SetProperty(ref _submitError, value);
     }
 
-    /// <summary>提交成功后的受理摘要（受理/去重/非法计数）；错误时保持为空（WP-H2.3）。</summary>
+    /// <summary>提交成功后的受理摘要（受理/去重/非法计数）；错误时保持为空。</summary>
     public string SubmitSummaryText
     {
         get => _submitSummaryText;
@@ -293,7 +293,7 @@ public sealed class OutboundCallViewModel : ObservableObject
 
     public bool HasServerInvalid => ServerInvalidItems.Count > 0;
 
-    /// <summary>当前查看的批次 id；未提交过任务时为空（WP-H2.5）。</summary>
+    /// <summary>当前查看的批次 id；未提交过任务时为空。</summary>
     public string? CurrentBatchId
     {
         get => _currentBatchId;
@@ -334,7 +334,7 @@ public sealed class OutboundCallViewModel : ObservableObject
 
     public bool HasBatchJobs => BatchJobs.Count > 0;
 
-    /// <summary>当前批次无任务（批次刚创建或查询未返回）时显示的空态（WP-H2.5）。</summary>
+    /// <summary>当前批次无任务（批次刚创建或查询未返回）时显示的空态。</summary>
     public bool ShowBatchEmpty =>
         HasCurrentBatch && !IsLoadingBatch && BatchError.Length == 0 && BatchJobs.Count == 0;
 
@@ -452,7 +452,7 @@ public sealed class OutboundCallViewModel : ObservableObject
         private set => SetProperty(ref _contactPickedText, value);
     }
 
-    /// <summary>完整刷新：设备状态、话术与当前批次。切换 / 进入外呼页时调用（WP-H2.6）。</summary>
+    /// <summary>完整刷新：设备状态、话术与当前批次。切换 / 进入外呼页时调用。</summary>
     public async Task RefreshAsync()
     {
         if (!_signedIn())
@@ -467,7 +467,7 @@ public sealed class OutboundCallViewModel : ObservableObject
         await RefreshBatchAsync();
     }
 
-    /// <summary>刷新设备在线状态：无在线设备时给出排队提示（WP-H2.4）。</summary>
+    /// <summary>刷新设备在线状态：无在线设备时给出排队提示。</summary>
     public async Task RefreshDevicesAsync()
     {
         try
@@ -484,7 +484,7 @@ public sealed class OutboundCallViewModel : ObservableObject
         }
     }
 
-    /// <summary>加载话术下拉项：复用话术库（WP-H2.1）。</summary>
+    /// <summary>加载话术下拉项：复用话术库。</summary>
     public async Task RefreshScriptsAsync()
     {
         IsLoadingScripts = true;
@@ -527,7 +527,7 @@ public sealed class OutboundCallViewModel : ObservableObject
         }
     }
 
-    /// <summary>刷新当前批次的任务与进度；轮询时静默（不显示 loading。WP-H2.4）。</summary>
+    /// <summary>刷新当前批次的任务与进度；轮询时静默（不显示 loading）。</summary>
     public async Task RefreshBatchAsync(bool showLoading = true)
     {
         // With no batch selected, the jobs are cleared and the stats zeroed instead of querying.
@@ -795,7 +795,7 @@ public sealed class OutboundCallViewModel : ObservableObject
         }
     }
 
-    /// <summary>有效 / 重复 / 非法三类计数明文（WP-H2.2）。</summary>
+    /// <summary>有效 / 重复 / 非法三类计数明文。</summary>
     public string ImportStatsText => $"有效 {ValidCount} 个 / 重复 {DuplicateCount} 个 / 非法 {InvalidCount} 个";
 
     public bool OverLimit
@@ -810,7 +810,7 @@ public sealed class OutboundCallViewModel : ObservableObject
         }
     }
 
-    /// <summary>超 500 上限提示文案（WP-H2.2）。</summary>
+    /// <summary>超 500 上限提示文案。</summary>
     public string OverLimitHint => OverLimit ? OverLimitHintText : string.Empty;
 
     public bool HasImportEntries => PreviewEntries.Count > 0;
@@ -830,7 +830,7 @@ public sealed class OutboundCallViewModel : ObservableObject
         ImportText = string.Empty;
     }
 
-    /// <summary>读取文本文件并解析号码（WP-H2.2）。</summary>
+    /// <summary>读取文本文件并解析号码。</summary>
     public async Task ImportFileAsync(string path)
     {
         try
@@ -862,7 +862,7 @@ public sealed class OutboundCallViewModel : ObservableObject
         SinglePhone = string.Empty;
     }
 
-    /// <summary>把新原始条目追加到列表并全量重算；重复与非法保留在列表里供逐条删除（WP-H2.2）。</summary>
+    /// <summary>把新原始条目追加到列表并全量重算；重复与非法保留在列表里供逐条删除。</summary>
     internal void AddNumbers(IReadOnlyList<string> tokens)
     {
         if (tokens.Count == 0)
@@ -1025,7 +1025,7 @@ public sealed class OutboundCallViewModel : ObservableObject
         }
     }
 
-    /// <summary>联系人选择器：选中后把联系人号码加入待外呼列表（WP-H2.2）。</summary>
+    /// <summary>联系人选择器：选中后把联系人号码加入待外呼列表。</summary>
     private void PickContact(ContactOption contact)
     {
         // A contact on the do-not-disturb list is still added. Only the confirmation text warns
@@ -1037,7 +1037,7 @@ public sealed class OutboundCallViewModel : ObservableObject
         IsContactPickerOpen = false;
     }
 
-    /// <summary>封装任务行视图模型，附带话术版本显示名（WP-H2.5）。</summary>
+    /// <summary>封装任务行视图模型，附带话术版本显示名。</summary>
     internal CallJobItem Wrap(CallJob job) => new(job, ScriptLabelFor(job.ScriptVersionId));
 
     private string ScriptLabelFor(long? versionId)
@@ -1053,7 +1053,7 @@ public sealed class OutboundCallViewModel : ObservableObject
                ?? $"剧本版本 #{id}";
     }
 
-    /// <summary>签出时清空外呼页状态，避免下一用户看到上一账号的数据（WP-H3.3）。</summary>
+    /// <summary>签出时清空外呼页状态，避免下一用户看到上一账号的数据。</summary>
     public void Reset()
     {
         // Deactivate runs first so the timer stops and any pending ActivateAsync cannot restart
@@ -1090,9 +1090,9 @@ public sealed class OutboundCallViewModel : ObservableObject
         SubmitBatchCommand.RaiseCanExecuteChanged();
     }
 
-    #region 定时轮询（WP-H3.4 决策树：队列进度轮询只在能力页活动态进行）
+    #region 定时轮询（队列进度轮询只在能力页活动态进行）
 
-    /// <summary>外呼是否定时轮询队列进度中；离开能力页时自动停止（WP-H3.4）。</summary>
+    /// <summary>外呼是否定时轮询队列进度中；离开能力页时自动停止。</summary>
     public bool IsPollingActive => _timer.IsEnabled;
 
     /// <summary>进入能力页：完整刷新 + 启动定时轮询。</summary>
