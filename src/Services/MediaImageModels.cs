@@ -37,7 +37,7 @@ public sealed class BitmapImageCoverDecoder : IImageCoverDecoder
                 bitmap.CacheOption = BitmapCacheOption.OnLoad;
                 bitmap.EndInit();
                 bitmap.Freeze();
-                return (ImageCoverSize?)new ImageCoverSize(bitmap.PixelWidth, bitmap.PixelHeight);
+                return new ImageCoverSize(bitmap.PixelWidth, bitmap.PixelHeight);
             }, cancellationToken);
         }
         catch (Exception)

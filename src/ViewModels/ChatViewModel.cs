@@ -268,7 +268,7 @@ public sealed class ChatViewModel : ObservableObject
         _sessions.Add(session);
         // Only the 50 most recently updated sessions are kept. The session just saved is newest,
         // so it is always among them.
-        _sessions = _sessions.OrderByDescending(s => s.UpdatedAt).Take(50).ToList();
+        _sessions = _sessions.OrderByDescending(s => s.UpdatedAt).Take(ChatHistoryStore.MaxSessions).ToList();
         await _history.SaveAsync(_sessions);
         RefreshSessions();
     }

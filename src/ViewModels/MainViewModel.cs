@@ -1094,7 +1094,7 @@ public sealed class MainViewModel : ICreativeChatShell, INotifyPropertyChanged, 
                     Task.Run(() => ExtensionBrowserProvider.ProbeConnectedAsync(port, pairToken, TimeSpan.FromMilliseconds(1200))).GetAwaiter().GetResult(),
                 CdpAvailable = BrowserProviderSelector.FindBrowserExecutable() is not null,
                 WorkBuddyAvailable = File.Exists(BrowserMcpClient.DefaultPath),
-                CreateExtension = () => new ExtensionBrowserProvider(port, pairToken, 20 * 1024 * 1024L),
+                CreateExtension = () => new ExtensionBrowserProvider(port, pairToken, ExtensionBrowserProvider.DefaultMaxUploadBytes),
             });
     }
 

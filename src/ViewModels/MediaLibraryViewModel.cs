@@ -47,14 +47,14 @@ public sealed class MediaLibraryViewModel : LibraryViewModelBase<LocalMediaAsset
     {
         try
         {
-            var page = await _library.ListMediaAsync(50, 0);
+            var page = await _library.ListMediaAsync(PageSize, 0);
             MediaDocuments.Clear();
             foreach (var m in page) MediaDocuments.Add(m);
             var counts = await _library.CountsAsync();
             MediaCount = counts.MediaAssets;
             // A full page of 50 means more rows may exist. A shorter page ends paging. When the
             // total is an exact multiple of 50, one extra fetch returns empty.
-            HasMore = page.Count >= 50;
+            HasMore = page.Count >= PageSize;
         }
         catch (Exception ex)
         {
@@ -72,9 +72,9 @@ public sealed class MediaLibraryViewModel : LibraryViewModelBase<LocalMediaAsset
         {
             // The offset is the number of rows already shown, so MediaDocuments must hold exactly
             // the rows fetched so far, in order.
-            var page = await _library.ListMediaAsync(50, MediaDocuments.Count);
+            var page = await _library.ListMediaAsync(PageSize, MediaDocuments.Count);
             foreach (var m in page) MediaDocuments.Add(m);
-            HasMore = page.Count >= 50;
+            HasMore = page.Count >= PageSize;
         }
         catch (Exception ex)
         {
