@@ -97,7 +97,7 @@ public sealed class AuthService
                 // text.
                 if (!string.IsNullOrWhiteSpace(message)) return message;
             }
-            return document.RootElement.TryGetProperty("message", out var value) && !string.IsNullOrWhiteSpace(value.GetString()) ? value.GetString()! : "登录失败";
+            return document.RootElement.TryGetProperty("message", out var messageElement) && !string.IsNullOrWhiteSpace(messageElement.GetString()) ? messageElement.GetString()! : "登录失败";
         }
         catch (JsonException) { return "登录失败"; }
     }

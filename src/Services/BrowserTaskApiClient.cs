@@ -54,16 +54,16 @@ public sealed class BrowserTaskApiClient : IDisposable
             // message.
             using var document = JsonDocument.Parse(body);
             if (document.RootElement.ValueKind == JsonValueKind.Object &&
-                document.RootElement.TryGetProperty("code", out var code))
+                document.RootElement.TryGetProperty("code", out var codeElement))
             {
                 var message = document.RootElement.TryGetProperty("message", out var messageElement)
                     ? messageElement.GetString()
                     : null;
-                var value = code.GetString();
-                if (value == "TASK_NOT_CANCELLABLE") return "任务已结束，无需停止";
-                if (value == "TASK_NOT_FOUND") return "服务端找不到该任务";
+                var code = codeElement.GetString();
+                if (code == "TASK_NOT_CANCELLABLE") return "任务已结束，无需停止";
+                if (code == "TASK_NOT_FOUND") return "服务端找不到该任务";
                 // For example, code "X" with message "y" gives "X: y"; code "X" alone gives "X".
-                return string.IsNullOrEmpty(message) ? value ?? $"HTTP {(int)statusCode}" : $"{value}: {message}";
+                return string.IsNullOrEmpty(message) ? code ?? $"HTTP {(int)statusCode}" : $"{code}: {message}";
             }
         }
         catch (JsonException)

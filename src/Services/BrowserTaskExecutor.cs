@@ -123,7 +123,7 @@ public sealed class BrowserTaskExecutor
         }
     }
 
-    private async Task RunAsync(ServerEnvelope envelope, int done)
+    private async Task RunAsync(ServerEnvelope envelope, int completedSteps)
     {
         var data = envelope.Data;
         var run = new TaskRun(ReadString(data, "task_id") ?? string.Empty, envelope.RequestId, ReadString(data, "goal") ?? string.Empty, ReadString(data, "source") ?? string.Empty);
@@ -135,13 +135,13 @@ public sealed class BrowserTaskExecutor
         var steps = data.TryGetProperty("steps", out var stepsValue) && stepsValue.ValueKind == JsonValueKind.Array
             ? stepsValue.EnumerateArray().Select(step => step.Clone()).ToList()
             : null;
-        var total = steps is null ? 0 : done + steps.Count;
+        var total = steps is null ? 0 : completedSteps + steps.Count;
         var cancellationToken = run.Cancellation.Token;
         var page = new PageState();
         var history = new List<object>();
         var outputs = new List<string>();
         string? summary = null;
-        var step = done;
+        var step = completedSteps;
         _setStatus("浏览器宿主执行任务中");
         try
         {
@@ -158,11 +158,11 @@ public sealed class BrowserTaskExecutor
                 JsonElement next;
                 if (steps is not null)
                 {
-                    if (step - done >= steps.Count)
+                    if (step - completedSteps >= steps.Count)
                     {
                         break;
                     }
-                    next = steps[step - done];
+                    next = steps[step - completedSteps];
                 }
                 else
                 {

@@ -63,9 +63,9 @@ public static class BrowserStepDescription
             case "download":
                 var downloadURL = ReadString(step, "url");
                 string? downloadHost = null;
-                if (downloadURL != null && Uri.TryCreate(downloadURL, UriKind.Absolute, out var dl))
+                if (downloadURL != null && Uri.TryCreate(downloadURL, UriKind.Absolute, out var parsedDownloadURL))
                 {
-                    downloadHost = dl.Host;
+                    downloadHost = parsedDownloadURL.Host;
                 }
                 var saveAs = ReadString(step, "save_as");
                 // Without a parseable host, the element target is shown instead.

@@ -15,13 +15,13 @@ public sealed class CreativeApiClient : ICreativeApi, IDisposable
 {
     /// <summary>
     /// 10 × 1024 × 1024 = 10,485,760 bytes, compared against the file length before upload. The
-    /// texts at 213 and in Describe say "10 MB", so change them together with this value.
+    /// texts in Validate and Describe say "10 MB", so change them together with this value.
     /// </summary>
     public const long MaxImageBytes = 10L * 1024 * 1024;
     public const int MaxTextLength = 100;
     /// <summary>
     /// Maps an extension to the upload Content-Type, ignoring case, so ".PNG" matches. Validate
-    /// checks the key first because the indexer at 62 would throw KeyNotFoundException for an
+    /// checks the key first because the indexer in SubmitAsync would throw KeyNotFoundException for an
     /// unlisted extension.
     /// </summary>
     private static readonly Dictionary<string, string> ImageTypes = new(StringComparer.OrdinalIgnoreCase)
@@ -127,8 +127,8 @@ public sealed class CreativeApiClient : ICreativeApi, IDisposable
         return new CreativeJobPage(
             items,
             root.TryGetProperty("total", out var total) && total.TryGetInt64(out var totalValue) ? totalValue : items.Count,
-            root.TryGetProperty("page", out var p) && p.TryGetInt32(out var pv) ? pv : page,
-            root.TryGetProperty("page_size", out var ps) && ps.TryGetInt32(out var psv) ? psv : pageSize);
+            root.TryGetProperty("page", out var currentPage) && currentPage.TryGetInt32(out var pageValue) ? pageValue : page,
+            root.TryGetProperty("page_size", out var size) && size.TryGetInt32(out var sizeValue) ? sizeValue : pageSize);
     }
 
     public async Task<CreativeJob> GetAsync(long id, CancellationToken cancellationToken)
@@ -206,8 +206,8 @@ public sealed class CreativeApiClient : ICreativeApi, IDisposable
         return new GalleryPage(
             items,
             root.TryGetProperty("total", out var total) && total.TryGetInt32(out var totalValue) ? totalValue : items.Count,
-            root.TryGetProperty("page", out var p) && p.TryGetInt32(out var pv) ? pv : page,
-            root.TryGetProperty("page_size", out var ps) && ps.TryGetInt32(out var psv) ? psv : pageSize);
+            root.TryGetProperty("page", out var currentPage) && currentPage.TryGetInt32(out var pageValue) ? pageValue : page,
+            root.TryGetProperty("page_size", out var size) && size.TryGetInt32(out var sizeValue) ? sizeValue : pageSize);
     }
 
     /// <summary>取案例素材临时预览 URL。</summary>
@@ -364,14 +364,14 @@ public sealed class CreativeApiClient : ICreativeApi, IDisposable
             using var document = JsonDocument.Parse(body);
             if (document.RootElement.ValueKind == JsonValueKind.Object)
             {
-                if (document.RootElement.TryGetProperty("code", out var c))
+                if (document.RootElement.TryGetProperty("code", out var codeElement))
                 {
-                    code = c.GetString() ?? code;
+                    code = codeElement.GetString() ?? code;
                 }
 
-                if (document.RootElement.TryGetProperty("message", out var m))
+                if (document.RootElement.TryGetProperty("message", out var messageElement))
                 {
-                    message = m.GetString() ?? "";
+                    message = messageElement.GetString() ?? "";
                 }
             }
         }

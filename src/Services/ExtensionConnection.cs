@@ -79,9 +79,9 @@ internal sealed class ExtensionConnection : IAsyncDisposable
         // Signed text is the three values joined by colons, "<32 hex chars>:<client
         // nonce>:<extension id>", and the expected value is its Base64 HMAC-SHA256.
         var expected = Convert.ToBase64String(mac.ComputeHash(Encoding.UTF8.GetBytes($"{_serverNonce}:{_clientNonce}:{_extensionID}")));
-        var left = Encoding.UTF8.GetBytes(expected);
-        var right = Encoding.UTF8.GetBytes(hmac);
-        return left.Length == right.Length && CryptographicOperations.FixedTimeEquals(left, right);
+        var expectedBytes = Encoding.UTF8.GetBytes(expected);
+        var receivedBytes = Encoding.UTF8.GetBytes(hmac);
+        return expectedBytes.Length == receivedBytes.Length && CryptographicOperations.FixedTimeEquals(expectedBytes, receivedBytes);
     }
 
     /// <summary>读循环：匹配 result 并完成对应的挂起调用。连接关闭时把剩余挂起调用全部失败。</summary>
@@ -120,14 +120,14 @@ internal sealed class ExtensionConnection : IAsyncDisposable
                     }
                     // Both fields must be non-empty strings. A missing or empty one closes the
                     // connection.
-                    if (!root.TryGetProperty("client_nonce", out var cn) || !root.TryGetProperty("extension_id", out var ext)
-                        || cn.GetString() is not { Length: > 0 } cnStr || ext.GetString() is not { Length: > 0 } extStr)
+                    if (!root.TryGetProperty("client_nonce", out var clientNonceValue) || !root.TryGetProperty("extension_id", out var extensionIdValue)
+                        || clientNonceValue.GetString() is not { Length: > 0 } clientNonce || extensionIdValue.GetString() is not { Length: > 0 } extensionId)
                     {
                         await RejectAsync("missing pairing challenge fields");
                         return;
                     }
-                    _clientNonce = cnStr;
-                    _extensionID = extStr;
+                    _clientNonce = clientNonce;
+                    _extensionID = extensionId;
                     // A fresh 16-byte nonce per hello, sent as 32 lowercase hex characters, so an
                     // HMAC from an earlier exchange does not match.
                     _serverNonce = Convert.ToHexString(RandomNumberGenerator.GetBytes(16)).ToLowerInvariant();
@@ -136,7 +136,7 @@ internal sealed class ExtensionConnection : IAsyncDisposable
                 }
                 if (typeValue.GetString() == "auth")
                 {
-                    var hmac = root.TryGetProperty("hmac", out var h) ? h.GetString() : null;
+                    var hmac = root.TryGetProperty("hmac", out var hmacValue) ? hmacValue.GetString() : null;
                     // An auth before any hello leaves the nonces null, so ValidHmac fails and the
                     // connection is closed.
                     if (hmac is null || !ValidHmac(hmac))
@@ -162,11 +162,11 @@ internal sealed class ExtensionConnection : IAsyncDisposable
                     {
                         // Any ok other than true counts as failure. The code defaults to empty and
                         // the message to a generic text.
-                        var error = root.TryGetProperty("error", out var e) && e.ValueKind == JsonValueKind.Object ? e : default;
-                        var code = error.ValueKind == JsonValueKind.Object && error.TryGetProperty("code", out var c) && c.ValueKind == JsonValueKind.String
-                            ? c.GetString() ?? "" : "";
-                        var text = error.ValueKind == JsonValueKind.Object && error.TryGetProperty("message", out var m)
-                            ? m.GetString() ?? "浏览器扩展执行失败" : "浏览器扩展执行失败";
+                        var error = root.TryGetProperty("error", out var errorValue) && errorValue.ValueKind == JsonValueKind.Object ? errorValue : default;
+                        var code = error.ValueKind == JsonValueKind.Object && error.TryGetProperty("code", out var codeValue) && codeValue.ValueKind == JsonValueKind.String
+                            ? codeValue.GetString() ?? "" : "";
+                        var text = error.ValueKind == JsonValueKind.Object && error.TryGetProperty("message", out var messageValue)
+                            ? messageValue.GetString() ?? "浏览器扩展执行失败" : "浏览器扩展执行失败";
                         slot.TrySetException(new ExtensionCommandException(code, text));
                     }
                 }

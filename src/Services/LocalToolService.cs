@@ -88,10 +88,10 @@ public sealed class LocalToolService
     public async Task HandleAsync(ServerEnvelope envelope)
     {
         object reply;
-        var name = envelope.Data.ValueKind == JsonValueKind.Object && envelope.Data.TryGetProperty("name", out var n) && n.ValueKind == JsonValueKind.String
-            ? n.GetString()!
+        var name = envelope.Data.ValueKind == JsonValueKind.Object && envelope.Data.TryGetProperty("name", out var nameElement) && nameElement.ValueKind == JsonValueKind.String
+            ? nameElement.GetString()!
             : "";
-        var arguments = envelope.Data.ValueKind == JsonValueKind.Object && envelope.Data.TryGetProperty("arguments", out var a) ? a : default;
+        var arguments = envelope.Data.ValueKind == JsonValueKind.Object && envelope.Data.TryGetProperty("arguments", out var argumentsElement) ? argumentsElement : default;
         try
         {
             object[] result = name switch
@@ -124,8 +124,8 @@ public sealed class LocalToolService
     }
 
     private static string Query(JsonElement arguments) =>
-        arguments.ValueKind == JsonValueKind.Object && arguments.TryGetProperty("query", out var q) && q.ValueKind == JsonValueKind.String && q.GetString()!.Trim().Length > 0
-            ? q.GetString()!.Trim()
+        arguments.ValueKind == JsonValueKind.Object && arguments.TryGetProperty("query", out var query) && query.ValueKind == JsonValueKind.String && query.GetString()!.Trim().Length > 0
+            ? query.GetString()!.Trim()
             : throw new ToolException("invalid_arguments", "query 须为非空字符串");
 
     private static long AccountId(JsonElement arguments) =>

@@ -38,10 +38,10 @@ public static class ProductTableImporter
         var rows = ParseCsv(await ReadTextAsync(path));
         if (rows.Count == 0) throw new InvalidDataException("表格是空的");
         var header = rows[0].Select(h => h.Trim()).ToArray();
-        int name = Find(header, NameHeaders), sku = Find(header, SkuHeaders), price = Find(header, PriceHeaders),
-            stock = Find(header, StockHeaders), category = Find(header, CategoryHeaders);
-        if (name < 0 || sku < 0) throw new InvalidDataException("表头缺少名称或 SKU 列");
-        int[] known = [name, sku, price, stock, category];
+        int nameColumn = Find(header, NameHeaders), skuColumn = Find(header, SkuHeaders), priceColumn = Find(header, PriceHeaders),
+            stockColumn = Find(header, StockHeaders), categoryColumn = Find(header, CategoryHeaders);
+        if (nameColumn < 0 || skuColumn < 0) throw new InvalidDataException("表头缺少名称或 SKU 列");
+        int[] knownColumns = [nameColumn, skuColumn, priceColumn, stockColumn, categoryColumn];
 
         // Row numbers as a spreadsheet shows them: the header is row 1.
         var records = rows.Select((cells, index) => (Cells: cells, Number: index + 1)).Skip(1)
@@ -53,36 +53,36 @@ public static class ProductTableImporter
             progress((double)i / records.Count, $"写入产品 {i + 1}/{records.Count}");
             var (cells, number) = records[i];
             string Cell(int column) => column >= 0 && column < cells.Length ? cells[column].Trim() : "";
-            if (Cell(name).Length == 0 || Cell(sku).Length == 0)
+            if (Cell(nameColumn).Length == 0 || Cell(skuColumn).Length == 0)
             {
                 errors.Add($"第 {number} 行：缺少名称或 SKU");
                 continue;
             }
-            if (!TryParseMoney(Cell(price), out var priceCents))
+            if (!TryParseMoney(Cell(priceColumn), out var priceCents))
             {
-                errors.Add($"第 {number} 行：价格「{Cell(price)}」无效");
+                errors.Add($"第 {number} 行：价格「{Cell(priceColumn)}」无效");
                 continue;
             }
             int stockValue = 0;
-            if (Cell(stock).Length > 0 && (!int.TryParse(Cell(stock), NumberStyles.Integer, CultureInfo.InvariantCulture, out stockValue) || stockValue < 0))
+            if (Cell(stockColumn).Length > 0 && (!int.TryParse(Cell(stockColumn), NumberStyles.Integer, CultureInfo.InvariantCulture, out stockValue) || stockValue < 0))
             {
-                errors.Add($"第 {number} 行：库存「{Cell(stock)}」无效");
+                errors.Add($"第 {number} 行：库存「{Cell(stockColumn)}」无效");
                 continue;
             }
             var attributes = new Dictionary<string, string>();
             for (int column = 0; column < header.Length; column++)
-                if (!known.Contains(column) && header[column].Length > 0 && Cell(column).Length > 0)
+                if (!knownColumns.Contains(column) && header[column].Length > 0 && Cell(column).Length > 0)
                     attributes[header[column]] = Cell(column);
 
-            bool exists = await library.ProductSkuExistsAsync(accountId, Cell(sku), 0);
+            bool exists = await library.ProductSkuExistsAsync(accountId, Cell(skuColumn), 0);
             await library.UpsertProductAsync(new LocalProduct
             {
                 AccountId = accountId,
-                Sku = Cell(sku),
-                Name = Cell(name),
+                Sku = Cell(skuColumn),
+                Name = Cell(nameColumn),
                 PriceCents = priceCents,
                 Stock = stockValue,
-                Category = overrideCategory ?? Cell(category),
+                Category = overrideCategory ?? Cell(categoryColumn),
                 AttributesJson = JsonSerializer.Serialize(attributes),
             });
             if (exists) updated++;

@@ -92,7 +92,7 @@ public sealed class ServerBrowserPlanner : IDisposable
             using var document = JsonDocument.Parse(body);
             if (document.RootElement.ValueKind == JsonValueKind.Object && document.RootElement.TryGetProperty("code", out var code))
             {
-                var message = document.RootElement.TryGetProperty("message", out var m) ? m.GetString() : null;
+                var message = document.RootElement.TryGetProperty("message", out var messageElement) ? messageElement.GetString() : null;
                 return string.IsNullOrEmpty(message) ? code.GetString() ?? $"HTTP {(int)statusCode}" : $"{code.GetString()}: {message}";
             }
         }

@@ -293,7 +293,7 @@ public sealed class CreativeGalleryViewModel : ObservableObject
             // Cleared after the await, so the old list stays visible during the fetch and is kept
             // if it throws.
             if (reset) Items.Clear();
-            var incoming = fetched.Items.Select(i => new CreativeGalleryItem(i)).ToList();
+            var incoming = fetched.Items.Select(model => new CreativeGalleryItem(model)).ToList();
             foreach (var item in incoming)
             {
                 if (item.Model.PosterUrl.Length > 0)

@@ -49,8 +49,8 @@ public sealed partial class CreativeViewModel : ObservableObject
 
     public async Task<Uri> ResolveResultUriAsync(long jobId)
     {
-        CreativeResultUrl r = await _api.GetResultUrlAsync(jobId);
-        return _api.ResolveResultUrl(r.Url);
+        CreativeResultUrl result = await _api.GetResultUrlAsync(jobId);
+        return _api.ResolveResultUrl(result.Url);
     }
     private readonly ICreativeApi _api;
     private readonly IBillingApi _billing;
@@ -235,7 +235,7 @@ public sealed partial class CreativeViewModel : ObservableObject
         }
         // The limit is 10 × 1024 × 1024 = 10,485,760 bytes. A file of exactly that size is
         // accepted.
-        if (info.Length > 10L * 1024 * 1024)
+        if (info.Length > CreativeApiClient.MaxImageBytes)
         {
             SetStatus("产品图不能超过 10 MB", true);
             return;
@@ -272,8 +272,8 @@ public sealed partial class CreativeViewModel : ObservableObject
     {
         try
         {
-            CreativeResultUrl r = await _api.GetResultUrlAsync(item.Id);
-            await _api.DownloadResultAsync(r.Url, destinationPath);
+            CreativeResultUrl result = await _api.GetResultUrlAsync(item.Id);
+            await _api.DownloadResultAsync(result.Url, destinationPath);
             SetStatus("已保存到 " + destinationPath, false);
         }
         catch (Exception ex)
@@ -573,12 +573,12 @@ public sealed partial class CreativeViewModel : ObservableObject
     {
         get
         {
-            CreativeGalleryItem? r = _selectedRef;
+            CreativeGalleryItem? template = _selectedRef;
             // Without a template, with an image template, or with unknown remaining quota, nothing
             // is blocked and the server decides.
-            if (r is null || !r.IsVideo || VideoRemaining is not long remaining)
+            if (template is null || !template.IsVideo || VideoRemaining is not long remaining)
                 return false;
-            int templateSec = r.Model.DurationSeconds ?? 0;
+            int templateSec = template.Model.DurationSeconds ?? 0;
             // Same-style submission is blocked when the largest possible output is under 5
             // seconds, or when fewer uses remain than the template costs.
             return CreativeQuota.RefMaxOutput(templateSec, remaining) < 5

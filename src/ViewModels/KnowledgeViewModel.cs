@@ -157,10 +157,10 @@ public sealed class KnowledgeViewModel : LibraryViewModelBase<LocalKnowledgeHit>
 
     protected override async Task SearchAsync()
     {
-        var q = SearchQuery.Trim();
+        var query = SearchQuery.Trim();
         // A whitespace-only query clears results without querying the library. Otherwise at most
         // 20 hits are shown.
-        if (q.Length == 0)
+        if (query.Length == 0)
         {
             SearchResults.Clear();
             return;
@@ -168,7 +168,7 @@ public sealed class KnowledgeViewModel : LibraryViewModelBase<LocalKnowledgeHit>
 
         try
         {
-            var hits = await _library.SearchKnowledgeAsync(q, 20);
+            var hits = await _library.SearchKnowledgeAsync(query, 20);
             // Results are cleared only after the query returns, so on failure the previous results
             // stay on screen.
             SearchResults.Clear();

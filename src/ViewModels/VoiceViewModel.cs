@@ -216,7 +216,7 @@ public sealed class VoiceViewModel : ObservableObject
     }
 
     /// <summary>0–100 of the 30 s cap.</summary>
-    public double RecordProgress => Math.Clamp(RecordElapsed.TotalSeconds / 30 * 100, 0, 100);
+    public double RecordProgress => Math.Clamp(RecordElapsed.TotalSeconds / MicrophoneRecorder.MaxDuration.TotalSeconds * 100, 0, 100);
 
     public double RecordLevel
     {
@@ -817,7 +817,7 @@ public sealed class VoiceViewModel : ObservableObject
     {
         // Rebuilt from scratch on every filter change or refresh.
         Presets.Clear();
-        var customActive = ActiveVoiceKind == "官方音色";
+        var presetActive = ActiveVoiceKind == "官方音色";
         if (MatchesFilter(DefaultVoice))
         {
             // The default row counts as selected whenever no preset id is set.
@@ -828,7 +828,7 @@ public sealed class VoiceViewModel : ObservableObject
             var selected = preset.Id == SelectedPresetId;
             // The third argument is true only for the selected preset while the kind is 官方音色, so a
             // preset overridden by an active custom voice gets false.
-            Presets.Add(new PresetItem(preset, selected, selected && customActive));
+            Presets.Add(new PresetItem(preset, selected, selected && presetActive));
         }
         OnPropertyChanged(nameof(HasNoPresetMatch));
     }

@@ -12,7 +12,7 @@ namespace Calnolin.Client.Views;
 public partial class AccountView : UserControl
 {
     /// <summary>The view model whose PropertyChanged this view listens to while loaded.</summary>
-    private AccountViewModel? _subscribed;
+    private AccountViewModel? _subscribedVm;
 
     private AccountViewModel? Vm => DataContext as AccountViewModel;
 
@@ -23,19 +23,19 @@ public partial class AccountView : UserControl
 
     private void OnLoaded(object sender, RoutedEventArgs e)
     {
-        if (_subscribed is null && Vm is { } vm)
+        if (_subscribedVm is null && Vm is { } vm)
         {
-            _subscribed = vm;
+            _subscribedVm = vm;
             vm.PropertyChanged += OnVmPropertyChanged;
         }
     }
 
     private void OnUnloaded(object sender, RoutedEventArgs e)
     {
-        if (_subscribed is not null)
+        if (_subscribedVm is not null)
         {
-            _subscribed.PropertyChanged -= OnVmPropertyChanged;
-            _subscribed = null;
+            _subscribedVm.PropertyChanged -= OnVmPropertyChanged;
+            _subscribedVm = null;
         }
     }
 

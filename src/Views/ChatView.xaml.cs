@@ -100,9 +100,9 @@ public partial class ChatView : UserControl
 
     private void BubbleCopy_Click(object sender, RoutedEventArgs e)
     {
-        if ((sender as FrameworkElement)?.DataContext is ChatBubble b && !string.IsNullOrEmpty(b.Content))
+        if ((sender as FrameworkElement)?.DataContext is ChatBubble bubble && !string.IsNullOrEmpty(bubble.Content))
         {
-            Clipboard.SetText(b.Content);
+            Clipboard.SetText(bubble.Content);
             Toast.Show("已复制");
         }
     }
@@ -110,9 +110,9 @@ public partial class ChatView : UserControl
     private void FailedBubble_Click(object sender, MouseButtonEventArgs e)
     {
         // Only failed bubbles resend; clicks on other bubbles do nothing.
-        if ((sender as FrameworkElement)?.DataContext is not ChatBubble b || !b.Failed) return;
-        if (_vm?.RegenerateCommand.CanExecute(b) == true)
-            _vm.RegenerateCommand.Execute(b);
+        if ((sender as FrameworkElement)?.DataContext is not ChatBubble bubble || !bubble.Failed) return;
+        if (_vm?.RegenerateCommand.CanExecute(bubble) == true)
+            _vm.RegenerateCommand.Execute(bubble);
     }
 
     // 快捷模板 chip：点击写入输入框但不发送

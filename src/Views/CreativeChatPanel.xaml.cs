@@ -138,8 +138,8 @@ public partial class CreativeChatPanel : UserControl
             await vm.Chat.ToggleShareAsync(message, consent: false);
             return;
         }
-        var r = MessageBox.Show(Window.GetWindow(this), "分享后，允许其他用户将此作品作为 AI 参考素材使用（生成同款）。确定分享到案例广场？",
+        var choice = MessageBox.Show(Window.GetWindow(this), "分享后，允许其他用户将此作品作为 AI 参考素材使用（生成同款）。确定分享到案例广场？",
             "分享到广场", MessageBoxButton.OKCancel, MessageBoxImage.Question);
-        if (r == MessageBoxResult.OK) await vm.Chat.ToggleShareAsync(message, consent: true);
+        if (choice == MessageBoxResult.OK) await vm.Chat.ToggleShareAsync(message, consent: true);
     }
 }

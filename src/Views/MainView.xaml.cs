@@ -35,7 +35,7 @@ public partial class MainView : System.Windows.Controls.UserControl
     /// The one view model whose ApprovalRequested this view listens to. Tracking it lets the
     /// handler be detached when the DataContext changes.
     /// </summary>
-    private MainViewModel? _subscribed;
+    private MainViewModel? _subscribedVm;
     private void OnShellSizeChanged(object sender, SizeChangedEventArgs e)
     {
         var narrow = ActualWidth < RailThresholdWidth;
@@ -73,17 +73,17 @@ public partial class MainView : System.Windows.Controls.UserControl
     private void OnDataContextChanged(object sender, DependencyPropertyChangedEventArgs e)
     {
         // Only the instance this view attached to is detached.
-        if (_subscribed is not null && ReferenceEquals(_subscribed, e.OldValue))
+        if (_subscribedVm is not null && ReferenceEquals(_subscribedVm, e.OldValue))
         {
-            _subscribed.ApprovalRequested -= OnApprovalRequested;
-            _subscribed = null;
+            _subscribedVm.ApprovalRequested -= OnApprovalRequested;
+            _subscribedVm = null;
         }
 
         // Guards against attaching twice to the same instance, which would show one approval as
         // two windows.
-        if (e.NewValue is MainViewModel vm && !ReferenceEquals(_subscribed, vm))
+        if (e.NewValue is MainViewModel vm && !ReferenceEquals(_subscribedVm, vm))
         {
-            _subscribed = vm;
+            _subscribedVm = vm;
             vm.ApprovalRequested += OnApprovalRequested;
         }
     }

@@ -80,8 +80,8 @@ public partial class ProductEditWindow : Window, INotifyPropertyChanged
         {
             using var doc = System.Text.Json.JsonDocument.Parse(json);
             if (doc.RootElement.ValueKind == System.Text.Json.JsonValueKind.Object)
-                list.AddRange(doc.RootElement.EnumerateObject().Select(p =>
-                    new KeyValuePair<string, string>(p.Name, p.Value.ToString())));
+                list.AddRange(doc.RootElement.EnumerateObject().Select(property =>
+                    new KeyValuePair<string, string>(property.Name, property.Value.ToString())));
         }
         catch (System.Text.Json.JsonException) { }
         return list;

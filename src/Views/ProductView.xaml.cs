@@ -126,13 +126,13 @@ public partial class ProductView : UserControl
     private async void OnDeleteClick(object sender, RoutedEventArgs e)
     {
         if (sender is not FrameworkElement { Tag: LocalProduct product } || Vm is not { } vm) return;
-        var ok = MessageBox.Show(
+        var choice = MessageBox.Show(
             Window.GetWindow(this),
             $"确定从产品库删除「{product.Name}」？此操作无法撤销。",
             "删除产品",
             MessageBoxButton.OKCancel,
             MessageBoxImage.Warning);
-        if (ok == MessageBoxResult.OK)
+        if (choice == MessageBoxResult.OK)
             await vm.DeleteProductCommand.ExecuteAsync(product);
     }
 
